@@ -1,0 +1,753 @@
+#region Using directives
+
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using DalviRel.Security;
+using DalviRel.Security.Win;
+using DalviRel.Security.Interfaces;
+
+#endregion
+
+namespace DalviRel.Security.Win
+{
+    public partial class SecurityWrapper
+    {
+        private static partial class LicenseValidator
+        {
+            private static int _gracePeriod = 30; //the number of days we allow the user to use the software if out registered.
+            private static int _registerExpirationPeriod = 30; //the number of days we allow the user to use the software if out registered.
+
+            /// <summary>
+            /// Returns true only when the stored check date is earlier than now, and then moves it
+            /// forward to now. A stored date at or after the current time returns false and leaves
+            /// the date unchanged.
+            /// </summary>
+            private static bool CheckLastLicenseCheckDate(LicenseFile localLicenseFile)
+            {
+                DateTime serverDateTime = DateTime.Now.ToLocalTime();
+                if (localLicenseFile.LastLicenseCheckDate < serverDateTime)
+                {
+                    localLicenseFile.LastLicenseCheckDate = serverDateTime;
+                    return true;
+                }
+                return false;
+            }
+
+            /// <summary>
+            /// The server's expiration date is copied into the local file before the comparison, so
+            /// the local file takes the server value even when the result is false.
+            /// </summary>
+            private static bool CheckExpirationDate(LicenseFile localLicenseFile, LicenseFile serverLicenseFile)
+            {
+                // make sure the time has not passed since the last upgrade.
+                DateTime serverDateTime = DateTime.Now.ToLocalTime();
+
+                // This copy is made whatever the outcome, so the local expiration always matches
+                // the server's afterwards.
+                localLicenseFile.ExpirationDate = serverLicenseFile.ExpirationDate;
+                if (localLicenseFile.ExpirationDate < serverDateTime)
+                {
+                    return false;
+                }
+                return true;
+            }
+
+            /// <summary>
+            /// Compares only the date already stored in the local file; nothing is copied or
+            /// changed.
+            /// </summary>
+            private static bool CheckExpirationDate(LicenseFile localLicenseFile)
+            {
+                // make sure the time has not passed since the last upgrade.
+                DateTime serverDateTime = DateTime.Now.ToLocalTime();
+
+                if (localLicenseFile.ExpirationDate < serverDateTime)
+                {
+                    return false;
+                }
+                return true;
+            }
+        }
+
+        private class RequestState
+        {
+            // This class stores the request state of the request.
+            public const int BUFFER_SIZE = 8096;
+            public StringBuilder requestData;
+            public byte[] bufferRead;
+            public WebRequest request;
+            public WebResponse response;
+            public Stream responseStream;
+
+            /// <summary>
+            /// The read buffer is BUFFER_SIZE (8096) bytes, and the request data starts empty.
+            /// </summary>
+            public RequestState()
+            {
+                bufferRead = new byte[BUFFER_SIZE];
+                requestData = new StringBuilder("");
+                request = null;
+                responseStream = null;
+            }
+        }
+
+        private class MMSDataService : IWebService, IUpdatable
+        {
+            private HttpWebRequest request;
+            private float waitingTime = 0;
+            private const float waitTime = 25;
+
+            private bool _Started;
+            private bool _isDone;
+            private string _result;
+            private string _error;
+
+            private readonly Dictionary<string, string> _callParams;
+            private Action<string> _callResult;
+            private Action _failAction;
+            /// <summary>
+            /// Used as BaseUrl unless it is overwritten after construction.
+            /// </summary>
+            private const string DefaultService = "http://connect.example/comm/services/MMS.asmx/";
+
+            public string BaseUrl { get; set; }
+            
+            public MMSDataService()
+            {
+                BaseUrl = DefaultService;
+                _callParams = new Dictionary<string, string>();
+                _Started = false;
+            }
+
+            /// <summary>
+            /// Merges the parameters into any already set. Existing keys are overwritten, and the
+            /// method always returns true.
+            /// </summary>
+            bool IWebService.SetParams(Dictionary<string, string> callParams)
+            {
+                foreach (KeyValuePair<string, string> param in callParams)
+                {
+                    _callParams[param.Key] = param.Value;
+                }
+                return true;
+            }
+
+
+            void IWebService.Call(Action<string> resultCallback, Action failAction)
+            {
+                // When the network is in an error state, the fail action runs at once and no
+                // request is made.
+                if (SecurityWrapper.Instance.Service.NetworkState == NetworkState.NetworkErr)
+                {
+                    if (failAction != null) 
+                        failAction();
+                    return;
+                }
+                // Once a request has started, further calls are ignored and keep the callbacks
+                // from the first call.
+                if (_Started) 
+                    return;
+
+                _callResult = resultCallback;
+                _failAction = failAction;
+
+                string fullUrl = BaseUrl;
+                SecurityWrapper.Instance.Service.Logger.Log("number of params :" + _callParams.Count);
+                // Keys are appended in dictionary enumeration order. The "request" entry supplies
+                // the path and the '?', so it has to come before the other pairs for the query to
+                // form.
+                foreach (var key in _callParams.Keys)
+                {
+                    if (key == "request")
+                    {
+                        fullUrl += _callParams[key] + "?";
+                    }
+                    else
+                    {
+                        fullUrl += key + "=" + _callParams[key] + "&";
+                    }
+                }
+                // Removes the trailing '&' left by the last pair. With BaseUrl ".../", request
+                // "GetData" and id "5", the URL becomes ".../GetData?id=5".
+                if (fullUrl.LastIndexOf('&') == fullUrl.Length - 1)
+                {
+                    fullUrl = fullUrl.Remove(fullUrl.Length - 1);
+                }
+                SecurityWrapper.Instance.Service.Logger.Log(fullUrl);
+                try
+                {
+                    // Only a WebException from creating or starting the request is caught here. It
+                    // sets the error so Update reports failure on its next pass.
+                    request = (HttpWebRequest)WebRequest.Create(fullUrl);
+                    var state = new RequestState();
+                    state.request = request;
+                    request.BeginGetResponse(ResponseCallback, state);
+                    _Started = true;
+                    _isDone = false;
+                }
+                catch (WebException webException)
+                {
+                    _isDone = true;
+                    _Started = false;
+                    _error = webException.Message;
+                }
+            }
+
+            /// <summary>
+            /// Runs on the completion thread. It only stores the body and sets _isDone; the result
+            /// is handed to the caller from Update.
+            /// </summary>
+            private void ResponseCallback(IAsyncResult ar)
+            {
+                try
+                {
+                    RequestState rs = (RequestState)ar.AsyncState;
+                    HttpWebResponse resp = (HttpWebResponse)rs.request.EndGetResponse(ar);
+                    Stream s = resp.GetResponseStream();
+                    StreamReader sr = new StreamReader(s);
+                    _result = sr.ReadToEnd();
+                    _isDone = true;
+                }
+                catch (Exception ex)
+                {
+                    // A failed response marks the call as done with the error text logged, and
+                    // _result left as it was.
+                    SecurityWrapper.Instance.Service.Logger.LogError(ex.Message);
+                    _isDone = true;
+                }
+            }
+
+            /// <summary>
+            /// Meant to be called once per frame. waitingTime adds up _deltaTime, and waitTime (25)
+            /// is in the same unit.
+            /// </summary>
+            public void Update()
+            {
+                waitingTime += SecurityWrapper.Instance._deltaTime;
+                // The timeout is checked before completion, so a result that arrives after the
+                // limit is not passed to the result callback.
+                if (waitingTime >= SecurityWrapper.MMSDataService.waitTime)
+                {
+                    SecurityWrapper.Instance.Service.Logger.Log("Receiving MMS from server waiting timeout.");
+                    if (_failAction != null) _failAction();
+                    return;
+                }
+                if (_isDone)
+                {
+                    // An empty or null _error counts as success, and _result goes to the result
+                    // callback.
+                    if (string.IsNullOrEmpty(_error))
+                    {
+                        _callResult(_result);
+                    }
+                    else
+                    {
+                        SecurityWrapper.Instance.Service.Logger.Log(_error);
+                        if (_failAction != null) _failAction();
+                    }
+                }
+            }
+        }
+
+        public partial class RipeUnityInterface
+        {
+            /// <summary>
+            /// Native library name used by every import below.
+            /// </summary>
+            public const string RIPEIMPORT = "PlatformLib";
+            private int m_shotCounter = 0;
+
+            private bool _isBoxReadyToReceiveCommands = false;
+
+            private bool m_isLefty = true;
+
+            public IntPtr RipeHandle = new IntPtr();
+
+            public RIPESpeedParamsType m_speedParams;
+
+            public RIPESpinParamsType m_spinParams;
+
+            public RIPEFlightParamsType m_flightParams;
+
+            public RIPEFlightParamsType m_flightParamsSpeed;
+
+            public RIPEBoxParamsType m_boxParams;
+
+            public RIPEEventType m_Event;
+
+            public bool IsFWUpgradeAvailable = false;
+
+
+            private IntPtr m_pboxHeadNode = new IntPtr();
+
+            private IntPtr m_pboxNextNode = new IntPtr();
+
+            private IntPtr m_pboxPrevNode = new IntPtr();
+
+            private IntPtr m_pboxData = new IntPtr();
+
+            private RIPENodeParams m_boxHeadNode = new RIPENodeParams();
+
+            private RIPECommBoxDataParamsType m_boxData = new RIPECommBoxDataParamsType();
+
+
+
+            private bool isBoxConnected = false;
+            private bool isTriggerDetected = false;
+            private bool isSpeedReady = false;
+            private bool isSpinReady = false;
+            private int m_boxAPModeState = -1;
+
+            private uint nodeID = 0;
+
+            private bool isDiscoveryInProgress = false;
+
+            private bool _connectingInProgress = false;
+
+            #region Import functions
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEInit", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEInit(ref IntPtr ripeHnd, ref RIPEInitType initData);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEDeInit", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEDeInit(IntPtr ripeHnd);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEStart", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEStart(IntPtr ripeHnd);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEStop", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEStop(IntPtr ripeHnd);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEPause", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEPause(IntPtr ripeHnd);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEResume", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEResume(IntPtr ripeHnd);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEDiscover", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEDiscover(IntPtr ripeHnd);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEGetDiscoveredBoxList", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEGetDiscoveredBoxList(IntPtr ripeHnd, ref IntPtr boxHeadNode);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEBoxConnect", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEBoxConnect(IntPtr ripeHnd, uint boxNodeID);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEBoxDisconnect", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEBoxDisconnect(IntPtr ripeHnd);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPESendBoxCommand", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPESendBoxCommand(IntPtr ripeHnd, RIPEBoxCmdType postCmd);
+
+            /// <summary>
+            /// No calling convention is given here, so the platform invoke default applies, not the
+            /// Cdecl used by the other engine calls.
+            /// </summary>
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPESetEngineParams")]
+            public static extern RIPEErrType RIPESetEngineParams(IntPtr ripeHnd, ref RIPEEngineParamsType engData);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEBoxSetUserPersistentData", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEBoxSetUserPersistentData(IntPtr ripeHnd, IntPtr data, UInt32 accessKey);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEBoxGetUserPersistentData", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEBoxGetUserPersistentData(IntPtr ripeHnd, IntPtr data);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEBoxSetNetworkConfig", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEBoxSetNetworkConfig(IntPtr ripeHnd, ref RIPENetworkConfigType networkConfigData);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEGetSDKVersionInfo", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEGetSDKVersionInfo(IntPtr ripeHnd, ref RIPEVersion versionInfo);
+
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEGetBoxStaticData", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEGetBoxStaticData(IntPtr ripeHnd, ref RIPEBoxStaticParamsType boxStaticParams);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEGetBoxStatusData", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEGetBoxStatusData(IntPtr ripeHnd, ref RIPEBoxParamsType boxParams);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEGetSpeedReadyData", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEGetSpeedReadyData(IntPtr ripeHnd, ref RIPESpeedParamsType speedParams);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEGetSpinReadyData", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEGetSpinReadyData(IntPtr ripeHnd, ref RIPESpinParamsType spinParams);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEGetFlightDataSpeedOnly", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEGetFlightDataSpeedOnly(IntPtr ripeHnd, ref RIPEFlightParamsType flightParams);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEGetFlightDataSpeedAndSpin", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEGetFlightDataSpeedAndSpin(IntPtr ripeHnd, ref RIPEFlightParamsType flightParams);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEGetExtendedFlightDataAtIndex", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEGetExtendedFlightDataAtIndex(IntPtr ripeHnd, int index, ref float carry, ref float side, ref float maxHeight, ref float flightDuration, ref RIPESpeedParamsType speedAtIndex, ref RIPESpinParamsType spinAtIndex);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEGetFirmwareUpgradeProgress", CallingConvention = CallingConvention.Cdecl)]
+            public static extern RIPEErrType RIPEGetFirmwareUpgradeProgress(IntPtr ripeHnd, ref UInt32 progressPercent);
+
+            /// <summary>
+            /// These node helpers also use the default calling convention. They walk the native
+            /// list returned by RIPEGetDiscoveredBoxList.
+            /// </summary>
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEGetBoxData")]
+            public static extern void RIPEGetBoxData(IntPtr pNode, ref RIPECommBoxDataParamsType boxData);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEGetBoxNodeID")]
+            public static extern uint RIPEGetBoxNodeID(IntPtr pNode);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEGetNextNode")]
+            public static extern IntPtr RIPEGetNextNode(IntPtr pNode);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEIsNodeNULL")]
+            public static extern int RIPEIsNodeNULL(IntPtr pNode);
+
+            [DllImport(RIPEIMPORT, EntryPoint = "RIPEUpdateNativeRipeEventHandler")]
+            public static extern void RIPEUpdateNativeRipeEventHandler(ref RIPEInitType pInitData);
+
+            #endregion
+
+            #region RIPE Events
+
+            #region Event data
+            /// <summary>
+            /// Adding a listener that is already registered does nothing, so each listener runs at
+            /// most once per event.
+            /// </summary>
+            public void AddRipeEventListener(Action<RIPEEventType> listener)
+            {
+                if (_ripeEventListeners.Contains(listener)) return;
+                _ripeEventListeners.Add(listener);
+            }
+
+            public void RemoveEventListener(Action<RIPEEventType> listener)
+            {
+                if (_ripeEventListeners.Contains(listener)) _ripeEventListeners.Remove(listener);
+            }
+
+            /// <summary>
+            /// Null entries in the listener list are skipped, not invoked.
+            /// </summary>
+            private void RunListeners(RIPEEventType evtType)
+            {
+                if (_ripeEventListeners.Count == 0) return;
+
+                foreach (var action in _ripeEventListeners)
+                {
+                    if (action != null)
+                        action(evtType);
+                }
+            }
+            #endregion
+
+            /// <summary>
+            /// Returns the RIPEErrType from StartRIPE cast to int; RIPE_ERR_OTHER is only the
+            /// starting value.
+            /// </summary>
+            public int RIPEHelperInit()
+            {
+                RIPEErrType ripeError = RIPEErrType.RIPE_ERR_OTHER;
+                ripeError = StartRIPE();
+                SecurityWrapper.Instance.Service.Logger.Log("RIPEHelperInit 2\\n");
+                return (int)ripeError;
+            }
+
+            public RIPEErrType StartRIPE()
+            {
+
+                // Every start resets the handle, the shot data, the box node pointers and the
+                // state flags, so a restart begins from a clean state.
+                RipeHandle = new IntPtr();
+                m_speedParams = new RIPESpeedParamsType();
+                m_spinParams = new RIPESpinParamsType();
+                m_flightParams = new RIPEFlightParamsType();
+
+                // Both flight structs get a point array of the same fixed length before native
+                // calls fill them.
+                m_flightParams.pts = new RIPEPointInSpaceType[2010];
+
+                m_flightParamsSpeed = new RIPEFlightParamsType();
+                m_flightParamsSpeed.pts = new RIPEPointInSpaceType[2010];
+                m_boxParams = new RIPEBoxParamsType();
+                m_boxParams.batteryPercent = 0;
+                m_pboxHeadNode = new IntPtr();
+                m_pboxNextNode = new IntPtr();
+                m_pboxPrevNode = new IntPtr();
+                m_pboxData = new IntPtr();
+                m_boxHeadNode = new RIPENodeParams();
+                m_boxData = new RIPECommBoxDataParamsType();
+
+                // The native library gets this handle through ripeInitData.handle, so its event
+                // callbacks can find this wrapper instance.
+                IntPtr handle = (IntPtr)GCHandle.Alloc(this);
+                var ripeInitData = new RIPEInitType();
+                ripeInitData.handle = handle;
+                ripeInitData.generateFlightData = 1;
+                m_boxAPModeState = -1;
+                isBoxConnected = false;
+                isSpeedReady = false;
+                isSpinReady = false;
+                isTriggerDetected = false;
+                isDiscoveryInProgress = false;
+                nodeID = 0;
+                m_shotCounter = 0;
+
+                // The native side receives this delegate as its shared event callback for this
+                // engine.
+                ripeInitData.ripeEventSharedFuncPtr = new callBack(RipeEventHandler);
+
+                // RIPEStart runs only when RIPEInit succeeds. The returned code is therefore the
+                // init error, or the start result when init is OK.
+                RIPEErrType retErr = RIPEInit(ref RipeHandle, ref ripeInitData);
+                if (retErr == RIPEErrType.RIPE_OK)
+                {
+                    retErr = RIPEStart(RipeHandle);
+                }
+
+                return retErr;
+            }
+
+            /// <summary>
+            /// Flags are copied as 1 or 0. Carry and max height are always reported as 0 here.
+            /// </summary>
+            public void RIPEHelperGetState(out RIPEHelperState state)
+            {
+                state = new RIPEHelperState();
+                state.isBoxConnected = (this.isBoxConnected) ? 1 : 0;
+                state.isSpeedReady = (this.isSpeedReady) ? 1 : 0;
+                state.isSpinReady = (this.isSpinReady) ? 1 : 0;
+                state.isTriggerDetected = (this.isTriggerDetected) ? 1 : 0;
+                state.speedParams_totalSpeed = m_speedParams.totalSpeed;
+                state.speedParams_totalSpeed_Confidence = m_speedParams.totalSpeedConfidence;
+                state.speedParams_horizontalAngle = m_speedParams.horizontalAngle;
+                state.speedParams_horizontalAngle_Confidence = m_speedParams.horizontalAngleConfidence;
+                state.speedParams_launchAngle = m_speedParams.launchAngle;
+                state.speedParams_launchAngle_Confidence = m_speedParams.launchAngleConfidence;
+                state.spinParams_backSpin = m_spinParams.backSpin;
+                state.spinParams_sideSpin = m_spinParams.sideSpin;
+                state.spinParams_spinAxis = m_spinParams.spinAxis;
+                state.spinParams_totalSpin = m_spinParams.totalSpin;
+                state.spinParams_measurementConfidence = m_spinParams.measurementConfidence;
+                state.flightParams_carry = 0;
+                state.flightParams_maxHeight = 0;
+
+
+            }
+
+            private RIPEErrType RIPEHelperToggleAlignmentMode(bool isOn)
+            {
+                SecurityWrapper.Instance.Service.Logger.Log("RIPEHelperAlignmentMode 1\\n");
+
+                RIPEErrType err = alignmentModeToggle(isOn);
+                SecurityWrapper.Instance.Service.Logger.Log("RIPEHelperAlignmentMode 2\\n");
+                return err;
+            }
+
+            public RIPEErrType armBox()
+            {
+                return SendBoxCommand(RIPEBoxCmdType.RIPE_CMD_ARM_BOX_UART);
+            }
+
+            public RIPEErrType disarmBox()
+            {
+                return SendBoxCommand(RIPEBoxCmdType.RIPE_CMD_DISARM_BOX_UART);
+            }
+
+            public RIPEErrType setToRightHand()
+            {
+                return SendBoxCommand(RIPEBoxCmdType.RIPE_CMD_SET_RIGHT_HANDED_BOX_UART);
+            }
+
+            public void setTriggerToFalse()
+            {
+                isTriggerDetected = false;
+            }
+
+            public void setSpeedToFalse()
+            {
+                isSpeedReady = false;
+            }
+
+            public void setSpinToFalse()
+            {
+                isSpinReady = false;
+            }
+
+
+            public RIPEErrType RIPEHelperConnectAPMode()
+            {
+                return SendBoxCommand(RIPEBoxCmdType.RIPE_CMD_DEVICE_NETWORK_CONFIG_UART);
+            }
+
+            /// <summary>
+            /// Returns the error from setWiFiSSID unchanged, whether or not it succeeded.
+            /// </summary>
+            public RIPEErrType RIPEHelperConnectWiFi(string ssid, string pass, int encryption)
+            {
+                RIPEErrType err = this.setWiFiSSID(ssid, pass, (RIPEEncryptionType)encryption);
+                if (err == RIPEErrType.RIPE_OK)
+                    return RIPEErrType.RIPE_OK;
+                else
+                    return err;
+            }
+
+            /// <summary>
+            /// Returns an empty string, not null, when the device reports no serial number.
+            /// </summary>
+            public string RIPEHelperGetSerial()
+            {
+                RIPEBoxStaticParamsType staticParams = getStaticParams();
+                if (!String.IsNullOrEmpty(staticParams.boxSerialNumber))
+                {
+                    SecurityWrapper.Instance.Service.Logger.Log("valid box serial" + staticParams.boxSerialNumber);
+                    return staticParams.boxSerialNumber;
+                }
+                SecurityWrapper.Instance.Service.Logger.Log("no serial found");
+                return "";
+            }
+
+            public string RIPEHelperGerFWVersion()
+            {
+                RIPEBoxStaticParamsType staticParams = getStaticParams();
+                // The major and minor values are added first. The sum is then formatted with three
+                // decimals and the current culture's group separators.
+                string ver = string.Format("{0:N3}", staticParams.boxFWVersionInfo.majorVer + staticParams.boxFWVersionInfo.minorVer);
+                return ver;
+            }
+
+            public RIPEVersion RIPEHelperGetAppSDK()
+            {
+                RIPEVersion ver = new RIPEVersion();
+                RIPEGetSDKVersionInfo(RipeHandle, ref ver);
+                return ver;
+            }
+
+            /// <summary>
+            /// Returns 1 only when the request command was sent. The data itself is read later
+            /// through RIPEHelperGetMMSData.
+            /// </summary>
+            public int RIPEHelperTryToGetMMSData()
+            {
+                RIPEErrType err = SendBoxCommand(RIPEBoxCmdType.RIPE_CMD_GET_USERPERSISTENTDATA);
+                SecurityWrapper.Instance.Service.Logger.Log("Try to get data from device: " + err);
+                if (err != RIPEErrType.RIPE_OK) return 0;
+
+                return 1;
+            }
+
+            /// <summary>
+            /// The native call writes into a pinned 1024-byte buffer.
+            /// </summary>
+            public int RIPEHelperGetMMSData(out RIPEMMSData data)
+            {
+                SecurityWrapper.Instance.Service.Logger.Log("Received ready event ");
+                /*Allocate buffer to hold string */
+                byte[] myByteArray = new byte[1024];
+                GCHandle handle = GCHandle.Alloc(myByteArray, GCHandleType.Pinned);
+                IntPtr pByteArray = handle.AddrOfPinnedObject();
+                RIPEErrType err = RIPEBoxGetUserPersistentData(RipeHandle, pByteArray);
+                SecurityWrapper.Instance.Service.Logger.Log("RIPEBoxGetUserPersistentData: " + err);
+                // The whole buffer is decoded, so shorter data leaves trailing '\0' characters in
+                // the string. MMSData is set even when the read fails.
+                data.MMSData = Encoding.UTF8.GetString(myByteArray);
+                if (err == RIPEErrType.RIPE_OK)
+                {
+                    SecurityWrapper.Instance.Service.Logger.Log("!!!!!ReceivedfromBox: ");
+                    SecurityWrapper.Instance.Service.Logger.Log("!!Data " + Encoding.UTF8.GetString(myByteArray));
+                }
+                // Returns 1 only when the native read returned RIPE_OK, and stores the same value
+                // in isMMSDataReady.
+                data.isMMSDataReady = (err == RIPEErrType.RIPE_OK) ? 1 : 0;
+                return data.isMMSDataReady;
+            }
+
+            /// <summary>
+            /// An empty array throws on data[0] before any native call is made.
+            /// </summary>
+            public RIPEErrType RIPEHelperSetMMSData(byte[] data)
+            {
+                SecurityWrapper.Instance.Service.Logger.Log("Setting MMS data");
+                /*Allocate buffer to hold string */
+                GCHandle handle = GCHandle.Alloc(data, GCHandleType.Pinned);
+                IntPtr pData = handle.AddrOfPinnedObject();
+                // Marshal.SizeOf of a byte is 1, so buffSize equals data.Length; 16 bytes give a
+                // 16-byte block.
+                int buffSize = Marshal.SizeOf(data[0]) * data.Length;
+                pData = Marshal.AllocHGlobal(buffSize);
+                Marshal.Copy(data, 0, pData, data.Length);
+                // The constant is passed to the native call as its access key.
+                RIPEErrType err = RIPEBoxSetUserPersistentData(RipeHandle, pData, 0xFF567539);
+                SecurityWrapper.Instance.Service.Logger.Log("RIPEBoxSetUserPersistentData: " + err);
+                if (err == RIPEErrType.RIPE_OK)
+                {
+                    SecurityWrapper.Instance.Service.Logger.Log("RIPEBoxSetUserPersistentData set ok");
+                    // The store command is sent only after the data was set successfully. The
+                    // method then returns the store command's result, not the set result.
+                    err = SendBoxCommand(RIPEBoxCmdType.RIPE_CMD_STORE_USERPERSISTENTDATA);
+                    SecurityWrapper.Instance.Service.Logger.Log("RIPE_CMD_SET_USERPERSISTENTDATA " + err);
+                }
+                return err;
+            }
+
+            public void OnApplicationQuit()
+            {
+                // The engine is stopped before it is de-initialised, the reverse of the start
+                // order.
+                RIPEStop(RipeHandle);
+                RIPEDeInit(RipeHandle);
+            }
+
+
+            /// <summary>
+            /// The result of the box command is not checked. The return value reflects only the
+            /// requested handedness, 1 for left.
+            /// </summary>
+            public int SetHandedness(bool isLefty)
+            {
+                m_isLefty = isLefty;
+                if (m_isLefty)
+                {
+                    SendBoxCommand(RIPEBoxCmdType.RIPE_CMD_SET_LEFT_HANDED_BOX_UART);
+                }
+                else
+                {
+                    SendBoxCommand(RIPEBoxCmdType.RIPE_CMD_SET_RIGHT_HANDED_BOX_UART);
+                }
+
+                return m_isLefty ? 1 : 0;
+            }
+
+            public bool IsBoxConnected()
+            {
+                return isBoxConnected;
+            }
+
+            public bool IsLefty()
+            {
+                return m_isLefty;
+            }
+
+            public RIPEErrType UpgradeFW()
+            {
+                SecurityWrapper.Instance.Service.Logger.Log("Start upgrade FW");
+                return SendBoxCommand(RIPEBoxCmdType.RIPE_CMD_UPGRADE_FW);
+            }
+
+            /// <summary>
+            /// The default argument selects normal mode; true selects putting mode.
+            /// </summary>
+            public RIPEErrType ChangeShotMode(bool puttingMode = false)
+            {
+                SecurityWrapper.Instance.Service.Logger.Log("Game mode changed to " + (puttingMode ? "putting mode" : "normal mode"));
+                return SendBoxCommand(puttingMode ? RIPEBoxCmdType.RIPE_CMD_SET_GAMEMODE_PUTTING : RIPEBoxCmdType.RIPE_CMD_SET_GAMEMODE_NORMAL);
+            }
+
+            private void Update()
+            {
+            }
+            #endregion
+        }
+    }
+}
