@@ -18,8 +18,8 @@ namespace DalviRel.Security
 
     /// <summary>
     /// Membership data of a unit, kept in device memory as upper-case hex text of: a version byte,
-    /// the name length and UTF-8 name, the pack, expire, first-use and shots dates as ticks
-    /// (8 bytes each, little-endian) and the shot count (2 bytes).
+    /// the name length and UTF-8 name, the pack, expire, first-use and shots dates as
+    /// DateTime.ToBinary (8 bytes each, little-endian) and the shot count (2 bytes).
     /// </summary>
     public class MMSData
     {
@@ -99,7 +99,7 @@ namespace DalviRel.Security
             DateTime[] dates = { _data.MembershipPackDate, _data.MembershipExpireDate, _data.FirstUseDate, _data.TotalShotsTakenLastUpdatedDate };
             foreach (DateTime date in dates)
             {
-                BitConverter.TryWriteBytes(new Span<byte>(packed, offset, 8), date.Ticks);
+                BitConverter.TryWriteBytes(new Span<byte>(packed, offset, 8), date.ToBinary());
                 offset += 8;
             }
             BitConverter.TryWriteBytes(new Span<byte>(packed, offset, 2), _data.TotalShotsTaken);
@@ -144,12 +144,14 @@ namespace DalviRel.Security
             int offset = 2 + nameLength;
             for (int i = 0; i < dates.Length; i++, offset += 8)
             {
-                long ticks = BitConverter.ToInt64(packed, offset);
-                if (ticks < DateTime.MinValue.Ticks || ticks > DateTime.MaxValue.Ticks)
+                try
+                {
+                    dates[i] = DateTime.FromBinary(BitConverter.ToInt64(packed, offset));
+                }
+                catch (ArgumentException)
                 {
                     return "MMS data holds an invalid date";
                 }
-                dates[i] = new DateTime(ticks);
             }
             data.MembershipPackDate = dates[0];
             data.MembershipExpireDate = dates[1];

@@ -114,7 +114,7 @@ namespace DalviRel.Security.Win
             /// <summary>
             /// Used as BaseUrl unless it is overwritten after construction.
             /// </summary>
-            private const string DefaultService = "http://connect.example/comm/services/MMS.asmx/";
+            public const string DefaultService = "http://connect.example/comm/services/MMS.asmx/";
 
             public string BaseUrl { get; set; }
             
@@ -310,6 +310,9 @@ namespace DalviRel.Security.Win
 
             private bool _connectingInProgress = false;
 
+            // Kept here so the delegate the native library calls is not collected.
+            private callBack _ripeEventCallback;
+
             #region Import functions
             [DllImport(RIPEIMPORT, EntryPoint = "RIPEInit", CallingConvention = CallingConvention.Cdecl)]
             public static extern RIPEErrType RIPEInit(ref IntPtr ripeHnd, ref RIPEInitType initData);
@@ -496,7 +499,7 @@ namespace DalviRel.Security.Win
 
                 // The native side receives this delegate as its shared event callback for this
                 // engine.
-                ripeInitData.ripeEventSharedFuncPtr = new callBack(RipeEventHandler);
+                ripeInitData.ripeEventSharedFuncPtr = _ripeEventCallback = new callBack(RipeEventHandler);
 
                 // RIPEStart runs only when RIPEInit succeeds. The returned code is therefore the
                 // init error, or the start result when init is OK.

@@ -511,16 +511,16 @@ namespace DalviRel.Security.Win
 
             public void Update()
             {
-                // At most one get request and one add request are in flight at a time. Each flag
+                // One request is in flight at a time, as the service drops a second call. Each flag
                 // is cleared only by that request's success or failure callback.
-                if (_getRequestsQueue.Count > 0 && !_getRequestInProgress)
+                if (_getRequestsQueue.Count > 0 && !_getRequestInProgress && !_addRequestInProgress)
                 {
                     _getRequestInProgress = true;
                     var esn = _getRequestsQueue.Dequeue();
                     CallGetRequest(esn);
                 }
 
-                if (_addRequestsQueue.Count > 0 && !_addRequestInProgress)
+                if (_addRequestsQueue.Count > 0 && !_addRequestInProgress && !_getRequestInProgress)
                 {
                     _addRequestInProgress = true;
                     var addParams = _addRequestsQueue.Dequeue();

@@ -36,7 +36,7 @@ namespace DalviRel.Security.Win
         {
             public nint handle;
 
-            public callBack AnonymousMember1;
+            public callBack ripeEventSharedFuncPtr;
 
             public RIPEOperationModeType operationMode;
 
@@ -259,6 +259,7 @@ namespace DalviRel.Security.Win
             private void ReadMMSFromDevice()
             {
                 _mmsFromDeviceStatus = AsyncStatus.InProgress;
+                Instance._device.GetMMSData(result => { if (result == RIPEErrType.ripeErr_OK) ReadMMSFromDeviceSuccess(); else ReadMMSFromDeviceFailed(); }, result => ReadMMSFromDeviceFailed());
             }
 
             private void ReadMMSFromDeviceSuccess()
@@ -579,8 +580,8 @@ namespace DalviRel.Security.Win
         private class TotalShotsService : IUpdatable
         {
             const string BaseUrl = "https://shotcounter.example/api4/device/session/";
-            const string BaseGetUrl = "https://shotcounter.example/api4/device/session/get_shot_count.php?";
-            const string BaseAddUrl = "https://shotcounter.example/api4/device/session/add_shot_count.php?";
+            string BaseGetUrl { get { return (Instance.Service.Options.ShotCounterServiceUrl ?? BaseUrl) + "get_shot_count.php?"; } }
+            string BaseAddUrl { get { return (Instance.Service.Options.ShotCounterServiceUrl ?? BaseUrl) + "add_shot_count.php?"; } }
 
             const float waitTime = 10;
             bool _started;

@@ -75,7 +75,7 @@ namespace DalviRel.Security.Win
             public override void SetMMSData(string data, Action<RIPEErrType> completeAction, Action<RIPEErrType> failAction)
             {
                 m_RIPEMMSData.MMSData = data;
-                Byte[] bytes = Encoding.UTF8.GetBytes(data);
+                Byte[] bytes = Encoding.UTF8.GetBytes(data + "\0");
                 SecurityWrapper.Instance.Service.Logger.Log("MMS data length = " + bytes.Length);
                 SecurityWrapper.Instance.Service.Logger.Log("SetMMSData: writing on device: " + data);
                 completeAction += SetMMSCompleteAction;
@@ -709,6 +709,12 @@ namespace DalviRel.Security.Win
                 if (recievePing != null)
                 {
                     recievePing((int)RIPEEventType.ripeEvt_BoxConnectionEstablished);
+                }
+
+                if (SecurityWrapper.Instance.Service.DebugData.MakeShot && m_RIPEState.isBoxConnected == 1)
+                {
+                    SecurityWrapper.Instance.Service.DebugData.MakeShot = false;
+                    OnShotReadyInvoker(m_RIPEState);
                 }
             }
 

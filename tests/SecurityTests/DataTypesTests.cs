@@ -12,8 +12,8 @@ namespace SecurityTests
         {
             MMSData data = new MMSData();
             data.MemberLastName = "Müller";
-            data.MembershipPackDate = new DateTime(2026, 1, 2, 3, 4, 5);
-            data.MembershipExpireDate = new DateTime(2027, 1, 2);
+            data.MembershipPackDate = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Local);
+            data.MembershipExpireDate = new DateTime(2027, 1, 2, 0, 0, 0, DateTimeKind.Utc);
             data.FirstUseDate = new DateTime(2026, 2, 3);
             data.TotalShotsTaken = 1234;
             data.TotalShotsTakenLastUpdatedDate = new DateTime(2026, 11, 30, 12, 0, 0);
@@ -65,7 +65,7 @@ namespace SecurityTests
             string packed = new MMSData().PackToString(1024);
             MMSData data = new MMSData();
             Assert.NotEqual("", data.UnpackFromString(packed + "00"));
-            string badDate = packed.Substring(0, 4) + "FFFFFFFFFFFFFFFF" + packed.Substring(4 + 16);
+            string badDate = packed.Substring(0, 4) + "FFFFFFFFFFFFFF3F" + packed.Substring(4 + 16);
             Assert.NotEqual("", data.UnpackFromString(badDate));
         }
 

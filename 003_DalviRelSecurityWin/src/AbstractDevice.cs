@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using DalviRel.Security;
+
+namespace DalviRel.Security.Win
+{
+    public partial class SecurityWrapper
+    {
+        /// <summary>
+        /// The unit the wrapper talks to: the real one (Device) or the DeviceEmulator. The invokers
+        /// start with an empty handler, so raising an event with no listener is safe.
+        /// </summary>
+        public abstract class AbstractDevice
+        {
+            internal const string sNoESN = "NO_ESN";
+
+            protected static bool m_initialized;
+
+            public MMSData currentMMSData;
+
+            protected RIPEMMSData m_RIPEMMSData;
+            protected RIPEHelperState m_RIPEState;
+            protected ErrorWarningCodes bErrorWarningCodes;
+            protected bool inTriggerSequence;
+            protected bool inittingRIPE;
+            protected bool m_shotHandednessIsLefty;
+            protected bool m_hasLaunchedShot;
+            protected Action<int> recievePing;
+
+            protected Action<ShotErrorType> OnShotStateInvoker = delegate { };
+            protected Action<RIPEHelperState> OnShotReadyInvoker = delegate { };
+            protected Action<RIPEHelperState> OnShotDiscardedInvoker = delegate { };
+            protected Action<RIPESpeedParamsType> OnSpeedReadyInvoker = delegate { };
+            protected Action<RIPESpinParamsType> OnSpinReadyInvoker = delegate { };
+            protected Action OnMMSDataReadyInvoker = delegate { };
+            protected Action OnInitMMSDataReadyInvoker = delegate { };
+            protected Action OnDeviceConnectedInvoker = delegate { };
+            protected Action OnDeviceDisconnectedInvoker = delegate { };
+            protected Action OnDeviceFWUpgradeStartedInvoker = delegate { };
+            protected Action OnDeviceFWUpgradeEndedInvoker = delegate { };
+            protected Action OnTriggerDetectedInvoker = delegate { };
+            protected Action<RIPEBoxParamsType> OnBoxStatusUpdateInvoker = delegate { };
+            protected Action OnDeviceReadyInvoker = delegate { };
+            protected Action OnDeviceArmedInvoker = delegate { };
+            protected Action<ShotMode> OnShotModeChangedInvoker = delegate { };
+
+            public abstract event Action<ShotErrorType> OnShotState;
+            public abstract event Action<RIPEHelperState> OnShotReady;
+            public abstract event Action<RIPEHelperState> OnShotDiscarded;
+            public abstract event Action<RIPESpeedParamsType> OnSpeedReady;
+            public abstract event Action<RIPESpinParamsType> OnSpinReady;
+            public abstract event Action OnMMSDataReady;
+            public abstract event Action OnInitMMSDataReady;
+            public abstract event Action OnDeviceConnected;
+            public abstract event Action OnDeviceDisconnected;
+            public abstract event Action OnDeviceFWUpgradeStarted;
+            public abstract event Action OnDeviceFWUpgradeEnded;
+            public abstract event Action OnTriggerDetected;
+            public abstract event Action<RIPEBoxParamsType> OnBoxStatusUpdate;
+            public abstract event Action OnDeviceReady;
+            public abstract event Action OnDeviceArmed;
+            public abstract event Action<ShotMode> OnShotModeChanged;
+
+            public abstract void Start();
+            public abstract void Update();
+            public abstract void OnDisable();
+            public abstract void OnApplicationPause(bool pauseStatus);
+
+            /// <summary>
+            /// Ends the session with the unit, so a later Start initialises it again.
+            /// </summary>
+            public virtual void OnApplicationQuit()
+            {
+                m_initialized = false;
+            }
+
+            public abstract void setTriggersFalse();
+            public abstract RIPEErrType SendBoxCommand(RIPEBoxCmdType typeOfCommand);
+            public abstract List<RIPECommBoxDataParamsType> GetDevices();
+            public abstract void ConnectToDevice(string boxName);
+            public abstract void UpdateDeviceHandedness(bool isLefty);
+            public abstract bool IsBoxInApMode();
+            public abstract bool BatteryIsCharging();
+            public abstract float BatteryPercent();
+            public abstract void ForceConnectAP();
+            public abstract void UpdateFirmware();
+            public abstract bool IsFWUpgradeAvailable();
+            public abstract void SetAlignmentMode(bool on);
+            protected abstract void initRIPEHelper();
+            protected abstract void ActionAfterDiscover();
+            public abstract void ConnectWiFi(string ssid, string pass, int encryption, out RIPEErrType errorHandle);
+            public abstract void ConnectAP(out RIPEErrType errorHandle);
+            public abstract void GetMMSData(Action<RIPEErrType> completeAction, Action<RIPEErrType> failAction);
+            public abstract void SetMMSData(string data, Action<RIPEErrType> completeAction, Action<RIPEErrType> failAction);
+            public abstract int SetMMSDataToCaсhe(string data);
+            public abstract string GetSerial();
+            public abstract string GetFWVersion();
+            public abstract bool IsConnected();
+            public abstract bool IsEventRecieved(RIPEEventType ripeEvent);
+            public abstract void ResetRipeValues();
+            public abstract void SetMMSDataObject(string data);
+            public abstract void UnityRipeCallback(string eventNumStr);
+        }
+    }
+}
