@@ -15,7 +15,7 @@ public class SideAngleArrowPoint : MonoBehaviour {
     void Update()
     {
         // Only a positive value turns the arrow; zero and negatives both point the default way.
-        if(CFlightDataStorage.instance.GetMostRecentFlight().side > 0)
+        if(CFlightDataStorage.instance.GetMostRecentFlight()?.side > 0)
         {
             arrow.transform.localEulerAngles = new Vector3(0,0, 180);
         }

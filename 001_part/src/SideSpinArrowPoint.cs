@@ -23,7 +23,7 @@ public class SideSpinArrowPoint : MonoBehaviour {
     void Update()
     {
         // Zero spin falls to the left-spin layout.
-        if(CFlightDataStorage.instance.GetMostRecentFlight().sideSpin > 0)
+        if(CFlightDataStorage.instance.GetMostRecentFlight()?.sideSpin > 0)
         {
             RightSpin();
         }
