@@ -7,8 +7,9 @@ namespace DalviRel.Security.Win
     public partial class SecurityWrapper
     {
         /// <summary>
-        /// The unit the wrapper talks to: the real one (Device) or the DeviceEmulator. The invokers
-        /// start with an empty handler, so raising an event with no listener is safe.
+        /// The unit the wrapper talks to: the real one (Device) or the DeviceEmulator. Each event
+        /// adds to its invoker, which starts with an empty handler, so raising an event with no
+        /// listener is safe.
         /// </summary>
         public abstract class AbstractDevice
         {
@@ -44,22 +45,101 @@ namespace DalviRel.Security.Win
             protected Action OnDeviceArmedInvoker = delegate { };
             protected Action<ShotMode> OnShotModeChangedInvoker = delegate { };
 
-            public abstract event Action<ShotErrorType> OnShotState;
-            public abstract event Action<RIPEHelperState> OnShotReady;
-            public abstract event Action<RIPEHelperState> OnShotDiscarded;
-            public abstract event Action<RIPESpeedParamsType> OnSpeedReady;
-            public abstract event Action<RIPESpinParamsType> OnSpinReady;
-            public abstract event Action OnMMSDataReady;
-            public abstract event Action OnInitMMSDataReady;
-            public abstract event Action OnDeviceConnected;
-            public abstract event Action OnDeviceDisconnected;
-            public abstract event Action OnDeviceFWUpgradeStarted;
-            public abstract event Action OnDeviceFWUpgradeEnded;
-            public abstract event Action OnTriggerDetected;
-            public abstract event Action<RIPEBoxParamsType> OnBoxStatusUpdate;
-            public abstract event Action OnDeviceReady;
-            public abstract event Action OnDeviceArmed;
-            public abstract event Action<ShotMode> OnShotModeChanged;
+            public virtual event Action<ShotErrorType> OnShotState
+            {
+                add { OnShotStateInvoker += value; }
+                remove { OnShotStateInvoker -= value; }
+            }
+
+            public virtual event Action<RIPEHelperState> OnShotReady
+            {
+                add { OnShotReadyInvoker += value; }
+                remove { OnShotReadyInvoker -= value; }
+            }
+
+            public virtual event Action<RIPEHelperState> OnShotDiscarded
+            {
+                add { OnShotDiscardedInvoker += value; }
+                remove { OnShotDiscardedInvoker -= value; }
+            }
+
+            public virtual event Action<RIPESpeedParamsType> OnSpeedReady
+            {
+                add { OnSpeedReadyInvoker += value; }
+                remove { OnSpeedReadyInvoker -= value; }
+            }
+
+            public virtual event Action<RIPESpinParamsType> OnSpinReady
+            {
+                add { OnSpinReadyInvoker += value; }
+                remove { OnSpinReadyInvoker -= value; }
+            }
+
+            public virtual event Action OnMMSDataReady
+            {
+                add { OnMMSDataReadyInvoker += value; }
+                remove { OnMMSDataReadyInvoker -= value; }
+            }
+
+            public virtual event Action OnInitMMSDataReady
+            {
+                add { OnInitMMSDataReadyInvoker += value; }
+                remove { OnInitMMSDataReadyInvoker -= value; }
+            }
+
+            public virtual event Action OnDeviceConnected
+            {
+                add { OnDeviceConnectedInvoker += value; }
+                remove { OnDeviceConnectedInvoker -= value; }
+            }
+
+            public virtual event Action OnDeviceDisconnected
+            {
+                add { OnDeviceDisconnectedInvoker += value; }
+                remove { OnDeviceDisconnectedInvoker -= value; }
+            }
+
+            public virtual event Action OnDeviceFWUpgradeStarted
+            {
+                add { OnDeviceFWUpgradeStartedInvoker += value; }
+                remove { OnDeviceFWUpgradeStartedInvoker -= value; }
+            }
+
+            public virtual event Action OnDeviceFWUpgradeEnded
+            {
+                add { OnDeviceFWUpgradeEndedInvoker += value; }
+                remove { OnDeviceFWUpgradeEndedInvoker -= value; }
+            }
+
+            public virtual event Action OnTriggerDetected
+            {
+                add { OnTriggerDetectedInvoker += value; }
+                remove { OnTriggerDetectedInvoker -= value; }
+            }
+
+            public virtual event Action<RIPEBoxParamsType> OnBoxStatusUpdate
+            {
+                add { OnBoxStatusUpdateInvoker += value; }
+                remove { OnBoxStatusUpdateInvoker -= value; }
+            }
+
+            public virtual event Action OnDeviceReady
+            {
+                add { OnDeviceReadyInvoker += value; }
+                remove { OnDeviceReadyInvoker -= value; }
+            }
+
+            public virtual event Action OnDeviceArmed
+            {
+                add { OnDeviceArmedInvoker += value; }
+                remove { OnDeviceArmedInvoker -= value; }
+            }
+
+            public virtual event Action<ShotMode> OnShotModeChanged
+            {
+                add { OnShotModeChangedInvoker += value; }
+                remove { OnShotModeChangedInvoker -= value; }
+            }
 
             public abstract void Start();
             public abstract void Update();
