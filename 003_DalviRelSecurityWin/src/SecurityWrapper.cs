@@ -621,6 +621,8 @@ namespace DalviRel.Security.Win
                 if (SecurityWrapper.Instance.Service.DebugData.UseMMSService)
                 {
                     m_RIPEMMSData.MMSData = data;
+                    // The emulated unit keeps what is written to it: GetMMSData reads it back.
+                    SecurityWrapper.Instance.Service.DebugData.MmsData.UnpackFromString(data);
                 }
                 else
                 {
