@@ -104,6 +104,11 @@ namespace SecurityTests
 
                 Assert.True(host.RunUntil(() => wrapper.CurrentDeviceMMSData.MemberLastName == "Smith", 200));
                 Assert.True(host.RunUntil(() => host.Logged("Request ended"), 200));
+                host.SetConnected(false);
+                host.Frames(1);
+                host.SetConnected(true);
+                Assert.True(host.RunUntil(() => host.Logged("nameSmith"), 100)); // the unit's read at reconnection gives it back
+                Assert.Equal("Smith", wrapper.CurrentDeviceMMSData.MemberLastName);
             }
         }
 
