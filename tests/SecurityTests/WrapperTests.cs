@@ -207,7 +207,7 @@ namespace SecurityTests
         }
 
         [Fact]
-        public void ShotCount_MergesWithTheServiceRecord_AndPushesTheHigherCountToUnitAndService()
+        public async System.Threading.Tasks.Task ShotCount_MergesWithTheServiceRecord_AndPushesTheHigherCountToUnitAndService()
         {
             using (ServicesServer server = new ServicesServer(ServicesServer.DefaultMembershipsFile))
             using (Host host = Host.Emulated(Serial, false, Membership("Smith", 100)))
@@ -215,7 +215,7 @@ namespace SecurityTests
                 server.Start(0);
                 string record = "{\"data\":{\"esn\":\"" + Serial + "\",\"deviceShotCount\":400,\"deviceShotCountDate\":\"" + DateTime.Now.AddDays(-3).ToString("G")
                     + "\",\"clientShotCount\":500,\"clientShotCountDate\":\"" + DateTime.Now.AddDays(-2).ToString("G") + "\",\"clientDate\":\"" + DateTime.Now.ToString("G") + "\",\"clientUuid\":\"other\"}}";
-                new HttpClient().GetStringAsync(server.ShotCounterBaseUrl + "add_shot_count.php?dev=&data=" + Uri.EscapeDataString(record)).Wait();
+                await new HttpClient().GetStringAsync(server.ShotCounterBaseUrl + "add_shot_count.php?dev=&data=" + Uri.EscapeDataString(record));
                 host.DebugData.UseMMSService = true;
                 host.NetworkState = NetworkState.None;
                 host.Options.ShotCounterServiceUrl = server.ShotCounterBaseUrl;
