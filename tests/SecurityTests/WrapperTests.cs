@@ -124,6 +124,7 @@ namespace SecurityTests
                 host.DebugData.UseMMSService = true;
                 host.NetworkState = network;
                 host.Options.MMSServiceUrl = server.MmsBaseUrl;
+                host.Options.ShotCounterServiceUrl = server.ShotCounterBaseUrl;
                 SecurityWrapper wrapper = host.Start();
 
                 Assert.True(host.RunUntil(() => host.Logged("Failed to get MMS data from the server"), 200));
@@ -145,6 +146,7 @@ namespace SecurityTests
                 host.DebugData.UseMMSService = true;
                 host.NetworkState = NetworkState.Available;
                 host.Options.MMSServiceUrl = server.Url;
+                host.Options.ShotCounterServiceUrl = server.Url;
                 SecurityWrapper wrapper = host.Start();
 
                 Assert.True(host.RunUntil(() => host.Logged("Loading token failed."), 300));
