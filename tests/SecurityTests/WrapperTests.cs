@@ -141,12 +141,13 @@ namespace SecurityTests
         public void MMSSync_BadReplyOrNoReply_FailsWithoutWriting(string reply)
         {
             using (FixedReplyServer server = new FixedReplyServer(reply))
+            using (FixedReplyServer shotCounter = new FixedReplyServer(null))
             using (Host host = Host.Emulated(Serial, true, Membership("Old", 5)))
             {
                 host.DebugData.UseMMSService = true;
                 host.NetworkState = NetworkState.Available;
                 host.Options.MMSServiceUrl = server.Url;
-                host.Options.ShotCounterServiceUrl = server.Url;
+                host.Options.ShotCounterServiceUrl = shotCounter.Url;
                 SecurityWrapper wrapper = host.Start();
 
                 Assert.True(host.RunUntil(() => host.Logged("Loading token failed."), 300));
