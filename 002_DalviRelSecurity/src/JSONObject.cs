@@ -22,7 +22,7 @@ namespace DalviRel.Security.JSON
             _node = JsonNode.Parse(json);
         }
 
-        private JSONObject(JsonNode node, bool wrap)
+        private JSONObject(JsonNode node)
         {
             _node = node;
         }
@@ -43,7 +43,7 @@ namespace DalviRel.Security.JSON
             {
                 return null;
             }
-            return new JSONObject(child, true);
+            return new JSONObject(child);
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace DalviRel.Security.JSON
                 {
                     foreach (JsonNode item in array)
                     {
-                        items.Add(new JSONObject(item, true));
+                        items.Add(new JSONObject(item));
                     }
                 }
                 return items;
@@ -123,7 +123,7 @@ namespace DalviRel.Security.JSON
             Dictionary<string, string> result = new Dictionary<string, string>();
             foreach (KeyValuePair<string, JsonNode> field in (JsonObject)_node)
             {
-                string text = new JSONObject(field.Value, true).str;
+                string text = new JSONObject(field.Value).str;
                 result[field.Key] = text ?? (field.Value == null ? "null" : field.Value.ToJsonString());
             }
             return result;

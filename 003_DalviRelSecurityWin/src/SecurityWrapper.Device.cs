@@ -85,12 +85,10 @@ namespace DalviRel.Security.Win
                 RIPEHelperGetState(out newState);
                 if (newState.isBoxConnected == 1 && m_RIPEState.isBoxConnected == 0)
                 {
-                    m_RIPEState.isBoxConnected = 1;
                     OnDeviceConnectedInvoker();
                 }
                 else if (newState.isBoxConnected == 0 && m_RIPEState.isBoxConnected == 1)
                 {
-                    m_RIPEState.isBoxConnected = 0;
                     OnDeviceDisconnectedInvoker();
                     bErrorWarningCodes = ErrorWarningCodes.NoErrors;
                 }
@@ -156,23 +154,17 @@ namespace DalviRel.Security.Win
 
             public override bool IsBoxInApMode()
             {
-                RIPEHelperBoxParams boxParams;
-                ripeInterface.RIPEHelperGetBoxParams(out boxParams);
-                return IsConnected() && boxParams.isBoxInAPMode == 1;
+                return IsConnected() && RIPEHelperGetBoxParams().isBoxInAPMode == 1;
             }
 
             public override bool BatteryIsCharging()
             {
-                RIPEHelperBoxParams boxParams;
-                ripeInterface.RIPEHelperGetBoxParams(out boxParams);
-                return IsConnected() && boxParams.chargingState == 1;
+                return IsConnected() && RIPEHelperGetBoxParams().chargingState == 1;
             }
 
             public override float BatteryPercent()
             {
-                RIPEHelperBoxParams boxParams;
-                ripeInterface.RIPEHelperGetBoxParams(out boxParams);
-                return IsConnected() ? boxParams.batteryPercent : 0;
+                return IsConnected() ? RIPEHelperGetBoxParams().batteryPercent : 0;
             }
 
             public override void ForceConnectAP()
@@ -240,6 +232,13 @@ namespace DalviRel.Security.Win
             private void RIPEHelperConnectToDevice(string boxName)
             {
                 ripeInterface.ConnectToDevice(boxName);
+            }
+
+            private RIPEHelperBoxParams RIPEHelperGetBoxParams()
+            {
+                RIPEHelperBoxParams boxParams;
+                ripeInterface.RIPEHelperGetBoxParams(out boxParams);
+                return boxParams;
             }
 
             private void RIPEHelperGetState(out RIPEHelperState state)
