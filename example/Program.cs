@@ -26,13 +26,13 @@ static class Program
 		bool emulator = Array.IndexOf(args, "--emulator") >= 0;
 		if (emulator == Array.IndexOf(args, "--platformlib") >= 0)
 		{
-			Console.Error.WriteLine("usage: (--emulator [--serial S] [--connected true|false] [--member NAME] [--expires DAYS] [--shots N]"
+			Console.Error.WriteLine("usage: (--emulator [--serial S] [--connected true|false] [--shots N]"
 				+ " | --platformlib) [--services http://127.0.0.1:5080] [--data DIR] [--quiet]");
 			return 2;
 		}
 		output = Console.Out; // the host's lines; the log (Debug.Log) goes to Console.Out
 		Console.SetOut(Array.IndexOf(args, "--quiet") >= 0 ? TextWriter.Null : new LogWriter(output));
-		string data = Arg("--data", Path.Combine(Path.GetTempPath(), "dalvirel-example-" + Guid.NewGuid().ToString("N")));
+		string data = Arg("--data", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalviRel")); // the app's install
 		Directory.CreateDirectory(data);
 		Application.persistentDataPath = Path.GetFullPath(data);
 
@@ -52,9 +52,7 @@ static class Program
 			d.UseDeviceEmulator = d.UseMMSService = true;
 			d.ESNNumber = Arg("--serial", "REE321123456");
 			d.RipeHelperState = new RIPEHelperState { isBoxConnected = Arg("--connected", "true") == "true" ? 1 : 0 };
-			DateTime expires = DateTime.Now.AddDays(double.Parse(Arg("--expires", "200"), Inv));
-			d.MmsData = new MMSData { MemberLastName = Arg("--member", null), MembershipPackDate = expires.AddDays(-365), MembershipExpireDate = expires,
-				FirstUseDate = expires.AddDays(-355), TotalShotsTaken = short.Parse(Arg("--shots", "0"), Inv), TotalShotsTakenLastUpdatedDate = DateTime.Now.AddDays(-1) };
+			d.MmsData = new MMSData { TotalShotsTaken = short.Parse(Arg("--shots", "0"), Inv), TotalShotsTakenLastUpdatedDate = DateTime.Now.AddDays(-1) }; // unregistered
 		}
 		BuildScene();
 
@@ -144,7 +142,7 @@ static class Program
 		if (m != null)
 			output.WriteLine("membership: name=" + m.MemberLastName + " pack=" + D(m.MembershipPackDate) + " expires=" + D(m.MembershipExpireDate)
 				+ " firstUse=" + D(m.FirstUseDate) + " shots=" + m.TotalShotsTaken + " shotsDate=" + D(m.TotalShotsTakenLastUpdatedDate));
-		output.WriteLine("licence: " + (w.Header == null ? "not checked yet" : w.MmsValidation + " | " + w.Header + " | " + w.Body));
+		output.WriteLine("licence: " + (w.MmsValidation == null ? "not checked yet" : w.MmsValidation + " | " + w.Header + " | " + w.Body));
 		output.WriteLine("shot counts (saved): " + PlayerPrefs.GetString("TotalShots", ""));
 	}
 

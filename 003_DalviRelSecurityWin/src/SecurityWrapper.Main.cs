@@ -36,7 +36,10 @@ namespace DalviRel.Security.Win
         /// </summary>
         public event Action OnMMSDataReady = delegate { };
 
-        public MmsValidationResult MmsValidation { get; private set; }
+        /// <summary>
+        /// The last licence check's result; null until the first check.
+        /// </summary>
+        public MmsValidationResult? MmsValidation { get; private set; }
         public string Header { get; private set; }
         public string Body { get; private set; }
 

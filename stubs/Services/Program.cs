@@ -1,5 +1,5 @@
 // Stand-in for the two web services that can't be had here (MMS service, shot-counter service).
-// Usage: dotnet run --project stubs/Services -- [port (default 5080)] [memberships file (default: memberships.txt beside it)]
+// Usage: dotnet run --project stubs/Services -- [port (default 5080)]
 using System;
 using System.Threading;
 
@@ -11,10 +11,10 @@ public static class Program
         int port = 5080;
         if (args.Length > 0 && (!int.TryParse(args[0], out port) || port < 0 || port > 65535))
         {
-            Console.Error.WriteLine("usage: ServicesStandIn [port] [memberships file]");
+            Console.Error.WriteLine("usage: ServicesStandIn [port]");
             return 2;
         }
-        using var server = new ServicesServer(args.Length > 1 ? args[1] : ServicesServer.DefaultMembershipsFile);
+        using var server = new ServicesServer();
         server.Start(port);
         Console.WriteLine("MMS service:          " + server.MmsBaseUrl);
         Console.WriteLine("Shot-counter service: " + server.ShotCounterBaseUrl);

@@ -1,9 +1,9 @@
 // Stand-in for the two web services that can't be had here: the MMS service
-// (/comm/services/MMS.asmx/) and the shot-counter service (/api4/device/session/), on 127.0.0.1.
+// (/comm/services/MMS.asmx/), the licence server, which refuses every unit a membership, and the
+// shot-counter service (/api4/device/session/), on 127.0.0.1.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security;
@@ -11,7 +11,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using DalviRel.Security;
 
 namespace ServicesStandIn;
 public class ServicesServer : IDisposable
@@ -21,49 +20,17 @@ public class ServicesServer : IDisposable
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     static readonly string[] Columns = { "esn", "deviceShotCount", "deviceShotCountDate", "clientShotCount", "clientshotCountDate", "clientDate", "clientUuid" };
 
-    class Membership { public string LastName; public DateTime Pack, Expire; public DateTime? FirstUse; }
     class MmsError : Exception { public MmsError(string m) : base(m) { } }
 
-    readonly Dictionary<string, Membership> _members = new Dictionary<string, Membership>(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, string> _tokens = new Dictionary<string, string>(); // token -> serial
     readonly Dictionary<string, string[]> _shots = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
     readonly object _lock = new object();
     HttpListener _listener;
 
-    public static string DefaultMembershipsFile => Path.Combine(AppContext.BaseDirectory, "memberships.txt");
     public int Port { get; private set; }
     public string BaseUrl => "http://127.0.0.1:" + Port + "/";
     public string MmsBaseUrl => "http://127.0.0.1:" + Port + MmsPath;
     public string ShotCounterBaseUrl => "http://127.0.0.1:" + Port + ShotCounterPath;
-
-    // Reads the memberships file (format: see memberships.txt); throws on a bad line.
-    public ServicesServer(string membershipsFile)
-    {
-        string[] lines = File.ReadAllLines(membershipsFile);
-        for (int i = 0; i < lines.Length; i++)
-        {
-            string line = lines[i].Split('#')[0].Trim(), at = membershipsFile + " line " + (i + 1) + ": ";
-            if (line.Length == 0) continue;
-            string[] f = Array.ConvertAll(line.Split(','), x => x.Trim());
-            if (f.Length < 4 || f.Length > 5 || f[0].Length == 0)
-                throw new FormatException(at + "expected serial, last name, pack date, expiry date[, first-use date]");
-            _members[f[0]] = new Membership
-            {
-                LastName = f[1], Pack = Date(f[2], at), Expire = Date(f[3], at),
-                FirstUse = f.Length == 5 && f[4] != "" && f[4] != "-" ? Date(f[4], at) : null
-            };
-        }
-    }
-
-    static DateTime Date(string s, string at)
-    {
-        int days = 0;
-        DateTime d;
-        if (s.StartsWith("today", IC) && (s.Length == 5 || int.TryParse(s.Substring(5).Replace(" ", ""), NumberStyles.AllowLeadingSign, Inv, out days)))
-            return DateTime.Today.AddDays(days);
-        if (DateTime.TryParseExact(s, "yyyy-MM-dd", Inv, DateTimeStyles.None, out d)) return d;
-        throw new FormatException(at + "bad date '" + s + "' (yyyy-MM-dd or today[+-]N)");
-    }
 
     // Binds http://127.0.0.1:{port}/ (port 0: a free one) and serves until Stop.
     public void Start(int port = 0)
@@ -141,27 +108,20 @@ public class ServicesServer : IDisposable
     static string Arg(Dictionary<string, string> args, string name) =>
         args.TryGetValue(name, out string v) ? v : throw new MmsError("Missing parameter: " + name + ".");
 
-    static DateTime TicksArg(Dictionary<string, string> args, string name)
-    {
-        long t;
-        if (!long.TryParse(Arg(args, name), NumberStyles.None, Inv, out t) || t > DateTime.MaxValue.Ticks)
-            throw new MmsError("Bad " + name + ": ticks expected.");
-        return new DateTime(t);
-    }
-
     // base64Binary under the root, holding base64 of the UTF-8 inner document.
     static string Reply(string innerXml, bool withBom) =>
         "<?xml version=\"1.0\" encoding=\"utf-8\"?><MMSResponse><base64Binary>" +
         Convert.ToBase64String(Encoding.UTF8.GetBytes((withBom ? "\uFEFF" : "") + innerXml)) + "</base64Binary></MMSResponse>";
 
+    // The licence server's stand-in: every unit gets a transaction, none gets a membership.
     string Mms(string call, Dictionary<string, string> args)
     {
         if (call.Equals("StartMobileTransaction", IC))
         {
-            string esn = Arg(args, "esn").Trim(), token = Guid.NewGuid().ToString("N");
+            string esn = Arg(args, "esn").Trim();
+            string token = Guid.NewGuid().ToString("N");
             lock (_lock)
             {
-                if (!_members.ContainsKey(esn)) throw new MmsError("Unknown unit serial: " + esn);
                 _tokens[token] = esn;
             }
             return Reply("<TransactionInfo><Token>" + token + "</Token></TransactionInfo>", true);
@@ -169,24 +129,16 @@ public class ServicesServer : IDisposable
         if (call.Equals("GetDalviRelData", IC))
         {
             string token = Arg(args, "SecurityToken");
-            DateTime firstUse = TicksArg(args, "firstUseDate"), shotsDate = TicksArg(args, "totalShotsTakenLastUpdatedDate");
-            short shots;
-            if (!short.TryParse(Arg(args, "totalShotsTaken"), NumberStyles.None, Inv, out shots))
-                throw new MmsError("Bad totalShotsTaken: 0..32767 expected.");
-            var mms = new MMSData { TotalShotsTaken = shots, TotalShotsTakenLastUpdatedDate = shotsDate };
+            string esn;
             lock (_lock)
             {
-                string esn;
-                if (!_tokens.TryGetValue(token, out esn)) throw new MmsError("Unknown or ended security token.");
-                Membership m = _members[esn];
-                // None on file: the unit's own first-use date, or today when it has none; kept from then on.
-                m.FirstUse ??= firstUse.Ticks > 0 ? firstUse : DateTime.Today;
-                mms.MemberLastName = m.LastName;
-                mms.MembershipPackDate = m.Pack;
-                mms.MembershipExpireDate = m.Expire;
-                mms.FirstUseDate = m.FirstUse.Value;
+                if (!_tokens.TryGetValue(token, out esn))
+                {
+                    throw new MmsError("Unknown or ended security token.");
+                }
             }
-            return Reply("<DalviRelData><MembershipInfo>0X" + mms.PackToString(1024) + "</MembershipInfo></DalviRelData>", false);
+            // No MembershipInfo: the unit holds no membership.
+            return Reply("<DalviRelData><Message>No membership for unit " + SecurityElement.Escape(esn) + ".</Message></DalviRelData>", false);
         }
         if (call.Equals("StopMobileTransaction", IC))
         {

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.Json;
 
 namespace UnityEngine
 {
@@ -59,17 +60,54 @@ namespace UnityEngine
 		public static void Quit() { quitRequested = true; }
 	}
 
-	/// <summary>Kept in memory for the run.</summary>
+	/// <summary>
+	/// Kept as Unity keeps them for an installed app: in a file in Application.persistentDataPath,
+	/// read at first use and written when a value is set.
+	/// </summary>
 	public static class PlayerPrefs
 	{
 		internal static readonly Dictionary<string, string> strings = new Dictionary<string, string>();
 
+		/// <summary>The file the values were read from; null until first use (PlayerLoop.Reset forgets it).</summary>
+		internal static string file;
+
 		public static string GetString(string key) { return GetString(key, ""); }
 		public static string GetString(string key, string defaultValue)
 		{
-			lock (strings) return strings.TryGetValue(key, out string v) ? v : defaultValue;
+			lock (strings)
+			{
+				Load();
+				return strings.TryGetValue(key, out string v) ? v : defaultValue;
+			}
 		}
-		public static void SetString(string key, string value) { lock (strings) strings[key] = value; }
+
+		public static void SetString(string key, string value)
+		{
+			lock (strings)
+			{
+				Load();
+				strings[key] = value;
+				File.WriteAllText(file, JsonSerializer.Serialize(strings));
+			}
+		}
+
+		private static void Load()
+		{
+			string path = Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
+			if (file == path)
+			{
+				return;
+			}
+			file = path;
+			strings.Clear();
+			if (File.Exists(path))
+			{
+				foreach (KeyValuePair<string, string> pair in JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)))
+				{
+					strings[pair.Key] = pair.Value;
+				}
+			}
+		}
 	}
 
 	public class Texture : Object

@@ -14,7 +14,7 @@ namespace UnityEngine
 		private static readonly List<GameObject> objects = new List<GameObject>();
 		public static bool running { get; private set; }
 
-		/// <summary>Destroys every object and clears time, logs, PlayerPrefs and the loaded level.</summary>
+		/// <summary>Destroys every object and clears time, logs and the loaded level; PlayerPrefs are read again at next use.</summary>
 		public static void Reset()
 		{
 			running = false;
@@ -25,7 +25,11 @@ namespace UnityEngine
 			Time.frameCount = 0;
 			Time.frameTime = 1f / 60f;
 			lock (Debug.lines) Debug.lines.Clear();
-			lock (PlayerPrefs.strings) PlayerPrefs.strings.Clear();
+			lock (PlayerPrefs.strings)
+			{
+				PlayerPrefs.strings.Clear();
+				PlayerPrefs.file = null;
+			}
 			Application.loadedLevelName = null;
 			Application.quitRequested = false;
 		}

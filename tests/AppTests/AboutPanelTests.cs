@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using DalviRel.Security;
 using UnityEngine;
 using Xunit;
@@ -9,6 +11,8 @@ namespace AppTests
 		[Fact]
 		public void AboutPanelShowsTheUnitAndRefreshesOnConnectionAndMMSData()
 		{
+			Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "apptest-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Application.persistentDataPath);
 			Security.SecurityWrapperService service = Make<Security.SecurityWrapperService>("SecurityWrapperService");
 			service.networkState = NetworkState.TransmissionStopped;
 			service.debugData.UseDeviceEmulator = true;
@@ -44,6 +48,7 @@ namespace AppTests
 			Assert.False(registeredTo.gameObject.activeSelf);
 
 			PlayerLoop.Quit();
+			Directory.Delete(Application.persistentDataPath, true);
 		}
 	}
 }

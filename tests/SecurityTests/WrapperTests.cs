@@ -90,10 +90,10 @@ namespace SecurityTests
         }
 
         [Fact]
-        public void MMSSync_AtInit_WritesTheServiceMembershipToTheUnit_AndEndsTheTransaction()
+        public void MMSSync_AtInit_TheServiceRefusesAMembership_SoTheUnitsOwnDataIsKeptAndChecked()
         {
-            using (ServicesServer server = new ServicesServer(ServicesServer.DefaultMembershipsFile))
-            using (Host host = Host.Emulated(Serial, true, Membership("Old", 5)))
+            using (ServicesServer server = new ServicesServer())
+            using (Host host = Host.Emulated(Serial, true, Membership("Smith", 5)))
             {
                 server.Start(0);
                 host.DebugData.UseMMSService = true;
@@ -102,33 +102,26 @@ namespace SecurityTests
                 host.Options.ShotCounterServiceUrl = server.ShotCounterBaseUrl;
                 SecurityWrapper wrapper = host.Start();
 
-                Assert.True(host.RunUntil(() => wrapper.CurrentDeviceMMSData.MemberLastName == "Smith", 200));
-                Assert.True(host.RunUntil(() => host.Logged("Request ended"), 200));
-                host.SetConnected(false);
-                host.Frames(1);
-                host.SetConnected(true);
-                Assert.True(host.RunUntil(() => host.Logged("nameSmith"), 100)); // the unit's read at reconnection gives it back
+                Assert.True(host.RunUntil(() => host.Logged("Request ended") && host.MMSDataReadyCount > 0, 200));
+                Assert.True(host.Logged("got token:"));
+                Assert.True(host.Logged("Getting membershipinfo from server failed"));
+                Assert.True(host.Logged("Failed to get MMS data from the server"));
+                Assert.False(host.Logged("MMS from the server written to device"));
                 Assert.Equal("Smith", wrapper.CurrentDeviceMMSData.MemberLastName);
+                Assert.Equal(SecurityWrapper.MmsValidationResult.MmsValid, wrapper.MmsValidation);
             }
         }
 
-        [Theory]
-        [InlineData(NetworkState.TransmissionStopped, Serial, "Internet is off")]
-        [InlineData(NetworkState.Available, "UNKNOWN-UNIT", "Loading token failed.")]
-        public void MMSSync_OfflineOrRefused_FailsWithoutWriting(NetworkState network, string serial, string logged)
+        [Fact]
+        public void MMSSync_Offline_FailsWithoutWriting()
         {
-            using (ServicesServer server = new ServicesServer(ServicesServer.DefaultMembershipsFile))
-            using (Host host = Host.Emulated(serial, true, Membership("Old", 5)))
+            using (Host host = Host.Emulated(Serial, true, Membership("Old", 5)))
             {
-                server.Start(0);
                 host.DebugData.UseMMSService = true;
-                host.NetworkState = network;
-                host.Options.MMSServiceUrl = server.MmsBaseUrl;
-                host.Options.ShotCounterServiceUrl = server.ShotCounterBaseUrl;
                 SecurityWrapper wrapper = host.Start();
 
                 Assert.True(host.RunUntil(() => host.Logged("Failed to get MMS data from the server"), 200));
-                Assert.True(host.Logged(logged));
+                Assert.True(host.Logged("Internet is off"));
                 Assert.False(host.Logged("MMS from the server written to device"));
             }
         }
@@ -174,6 +167,7 @@ namespace SecurityTests
             using (Host host = Host.Emulated(Serial, true, Membership(member, 0, expiresInDays), saved))
             {
                 SecurityWrapper wrapper = host.Start();
+                Assert.Null(wrapper.MmsValidation);
                 Assert.True(host.RunUntil(() => host.MMSDataReadyCount > 0));
 
                 Assert.Equal(expected, wrapper.MmsValidation);
@@ -212,7 +206,7 @@ namespace SecurityTests
         [Fact]
         public async System.Threading.Tasks.Task ShotCount_MergesWithTheServiceRecord_AndPushesTheHigherCountToUnitAndService()
         {
-            using (ServicesServer server = new ServicesServer(ServicesServer.DefaultMembershipsFile))
+            using (ServicesServer server = new ServicesServer())
             using (Host host = Host.Emulated(Serial, false, Membership("Smith", 100)))
             {
                 server.Start(0);
