@@ -277,6 +277,8 @@ public class NumericDisplays : MonoBehaviour
 
   public void ResetDials(bool resetAvglDisplays)
   {
+    ResetDials();
+
     if(resetAvglDisplays)
     {
       // Averages are read after a deletion so the averages shown drop the removed shot; the false
@@ -285,8 +287,6 @@ public class NumericDisplays : MonoBehaviour
       lastKnownGoodAvgCarry = CFlightDataStorage.instance.GetAVGTotalCarry();
       SetDisplayForAvg(false);
     }
-
-    ResetDials();
   }
 
   public void ResetDials()

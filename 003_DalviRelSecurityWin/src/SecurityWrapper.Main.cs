@@ -44,7 +44,8 @@ namespace DalviRel.Security.Win
         public string Body { get; private set; }
 
         /// <summary>
-        /// When set, the next Update writes CurrentDeviceMMSData to the connected unit.
+        /// When set, Update writes CurrentDeviceMMSData to the connected unit once the unit's own
+        /// data has been read, so a shot before then does not overwrite the unit's membership.
         /// </summary>
         public bool IsNeedWriteMMSToDevice { get; set; }
 
@@ -106,7 +107,7 @@ namespace DalviRel.Security.Win
 
             _device.Update();
 
-            if (IsNeedWriteMMSToDevice && IsConnected)
+            if (IsNeedWriteMMSToDevice && IsConnected && _isRequestToMMSServerCompleted)
             {
                 IsNeedWriteMMSToDevice = false;
                 _device.SetMMSData(CurrentDeviceMMSData.PackToString(1024),

@@ -146,6 +146,7 @@ namespace AppTests
 			hud.DeleteCurrentShot();
 			Assert.Equal(new[] { "0", "0", "0" }, new[] { V(hud.backSpin), V(S(side, "backSpin")), V(hud.practiceOffline) });
 			Assert.Equal("200", V(S(side, "avgTotal")));
+			Assert.Equal("200", V(hud.avgTotal));
 			Assert.Equal("180", V(hud.avgCarry));
 			Assert.Equal(0, ActiveLines(side.lineGraphManager));
 			Assert.Equal(1, hud.lineGraphManager.transform.childCount);

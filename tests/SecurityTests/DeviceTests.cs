@@ -140,10 +140,16 @@ namespace SecurityTests
                 wrapper._device.OnSpeedReady += value => speed = value;
                 wrapper._device.OnSpinReady += value => spin = value;
                 wrapper._device.OnShotReady += value => shot = value;
+                string line = "totalSpeed=65.5 launchAngle=12.25 horizontalAngle=-1.5 backSpin=3000 sideSpin=-250 spinAxis=-4.5 totalSpin=3010\n";
+                File.AppendAllText(Shots, line); // taken as soon as the unit is armed, before its memory is read
+                Assert.True(host.RunUntil(() => shot.HasValue, 200));
+                Assert.Equal(0, host.MMSDataReadyCount);
                 Assert.True(host.RunUntil(() => host.MMSDataReadyCount > 0, 300));
                 host.Frames(3);
+                Assert.Equal("Smith", wrapper.CurrentDeviceMMSData.MemberLastName);
 
-                File.AppendAllText(Shots, "totalSpeed=65.5 launchAngle=12.25 horizontalAngle=-1.5 backSpin=3000 sideSpin=-250 spinAxis=-4.5 totalSpin=3010\n");
+                shot = null;
+                File.AppendAllText(Shots, line);
                 Assert.True(host.RunUntil(() => shot.HasValue, 200));
                 Assert.True(trigger);
                 Assert.Equal(65.5f, speed.Value.totalSpeed);
