@@ -18,7 +18,7 @@ namespace DalviRel.Security.Win
         private readonly List<IUpdatable> _updatables = new List<IUpdatable>();
         private readonly List<KeyValuePair<float, Action>> _delayedJobs = new List<KeyValuePair<float, Action>>();
 
-        internal AbstractDevice _device;
+        public AbstractDevice _device;
         private MMSController _mmsController;
         private TotalShotsCounter _totalShotsCounter;
 

@@ -43,7 +43,7 @@ public class UITexture : UIWidget
 
 public class UIToggle : MonoBehaviour
 {
-	public bool value;
+	public bool value { get; set; }
 	public bool startsActive;
 }
 
