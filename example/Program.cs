@@ -215,14 +215,18 @@ namespace Example
             {
                 foreach (MethodInfo method in type.GetMethods(Members | BindingFlags.DeclaredOnly))
                 {
-                    ParameterInfo[] parameters = Array.FindAll(method.GetParameters(), p => !p.IsOut);
-                    int required = Array.FindAll(parameters, p => !p.IsOptional).Length;
-                    if (method.Name != name || words.Length < required || words.Length > parameters.Length)
+                    if (method.Name != name)
+                    {
+                        continue;
+                    }
+                    ParameterInfo[] all = method.GetParameters();
+                    int inputs = Array.FindAll(all, p => !p.IsOut).Length;
+                    int required = Array.FindAll(all, p => !p.IsOut && !p.IsOptional).Length;
+                    if (words.Length < required || words.Length > inputs)
                     {
                         continue;
                     }
 
-                    ParameterInfo[] all = method.GetParameters();
                     object[] values = new object[all.Length];
                     for (int i = 0, next = 0; i < all.Length; i++)
                     {
