@@ -46,7 +46,7 @@ namespace Example
             output = Console.Out;
             Console.SetOut(Array.IndexOf(args, "--quiet") >= 0 ? TextWriter.Null : new LogWriter(output));
             // The app's one install folder, unless --data picks another.
-            string data = Arg(args, "--data", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalviRel"));
+            string data = Arg(args, "--data", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "DalviRel"));
             Directory.CreateDirectory(data);
             Application.persistentDataPath = Path.GetFullPath(data);
 
@@ -75,7 +75,6 @@ namespace Example
                 debugData.MmsData.TotalShotsTakenLastUpdatedDate = DateTime.Now.AddDays(-1);
             }
             BuildScene((CGameManager.GAME_RULES_TYPE)Enum.Parse(typeof(CGameManager.GAME_RULES_TYPE), Arg(args, "--game", "PRACTICE"), true));
-            HearTheUnit(SecurityWrapperService.Wrapper._device);
 
             output.WriteLine("example host: " + (emulator ? "emulated unit" : "PlatformLib stand-in") + ", services " + (services ?? "off") + ", data " + data);
             string line;
@@ -503,8 +502,9 @@ namespace Example
             Wire(players, "players02 players03 players04 players05 players06", n => Make<UIToggle>(n, players));
             Make<TargetPracticePreShotInerrupt>("TargetPracticePreShotInerrupt");
 
-            // Awake and OnEnable in build order, then the game sets the readouts up for its mode.
+            // Awake and OnEnable in build order (the wrapper makes its unit there, so the unit is heard from the first frame), then the game sets the readouts up for its mode.
             PlayerLoop.Begin();
+            HearTheUnit(SecurityWrapperService.Wrapper._device);
             hud.SetPanels();
             PlayerLoop.Frame();
         }
