@@ -51,6 +51,8 @@ public class ArrowAnimation : MonoBehaviour {
 	
 	public void AnimateArrow(float value, float centerVal, bool canCenter) {
 		
+		// An earlier animation still running is stopped, so only the new one moves the arrow.
+		StopAllCoroutines();
 		if(arrow != null) {
 			arrow.GetComponent<UISprite>().alpha = 0;
 		}
@@ -87,8 +89,6 @@ public class ArrowAnimation : MonoBehaviour {
 					arrow.transform.localEulerAngles = new Vector3(0, 180, 0);
 					arrow.transform.localPosition = new Vector3(arrowRightXPos, arrow.transform.localPosition.y, 0);
 					
-					// Each call starts a new coroutine without stopping earlier ones, so rapid
-					// calls can overlap on the same transform.
 					StartCoroutine(AnimateArrow(true));
 				}
 				

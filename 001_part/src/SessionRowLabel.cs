@@ -7,6 +7,7 @@ public class SessionRowLabel : MonoBehaviour
     UITexture swatchObject;
 
     private Color32 swatchColor; 
+    private Texture2D swatchCopy;
     /// <summary>
     /// Works on a copy of the texture so other swatches sharing the source keep their colour; the
     /// alpha of each pixel is kept, so the swatch shape survives.
@@ -26,5 +27,11 @@ public class SessionRowLabel : MonoBehaviour
         // Apply uploads the edited pixels; without it the new colour is not drawn.
         newTex.Apply();
         swatchObject.mainTexture = newTex;
+        // The copy made by an earlier call is no longer shown.
+        if (swatchCopy != null)
+        {
+            Destroy(swatchCopy);
+        }
+        swatchCopy = newTex;
     }
 }

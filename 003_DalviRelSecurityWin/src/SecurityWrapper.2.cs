@@ -313,6 +313,9 @@ namespace DalviRel.Security.Win
             // Kept here so the delegate the native library calls is not collected.
             private callBack _ripeEventCallback;
 
+            // The handle the native library passes back with each event; released at quit.
+            private GCHandle _selfHandle;
+
             #region Import functions
             [DllImport(RIPEIMPORT, EntryPoint = "RIPEInit", CallingConvention = CallingConvention.Cdecl)]
             public static extern RIPEErrType RIPEInit(ref IntPtr ripeHnd, ref RIPEInitType initData);
@@ -484,7 +487,8 @@ namespace DalviRel.Security.Win
 
                 // The native library gets this handle through ripeInitData.handle, so its event
                 // callbacks can find this wrapper instance.
-                IntPtr handle = (IntPtr)GCHandle.Alloc(this);
+                _selfHandle = GCHandle.Alloc(this);
+                IntPtr handle = (IntPtr)_selfHandle;
                 var ripeInitData = new RIPEInitType();
                 ripeInitData.handle = handle;
                 ripeInitData.generateFlightData = 1;
@@ -614,9 +618,8 @@ namespace DalviRel.Security.Win
             public string RIPEHelperGerFWVersion()
             {
                 RIPEBoxStaticParamsType staticParams = getStaticParams();
-                // The major and minor values are added first. The sum is then formatted with three
-                // decimals and the current culture's group separators.
-                string ver = string.Format("{0:N3}", staticParams.boxFWVersionInfo.majorVer + staticParams.boxFWVersionInfo.minorVer);
+                // Shown as major.minor, e.g. "1.2".
+                string ver = string.Format("{0}.{1}", staticParams.boxFWVersionInfo.majorVer, staticParams.boxFWVersionInfo.minorVer);
                 return ver;
             }
 
@@ -700,6 +703,11 @@ namespace DalviRel.Security.Win
                 // order.
                 RIPEStop(RipeHandle);
                 RIPEDeInit(RipeHandle);
+                // No event can arrive after de-initialising, so the handle is released.
+                if (_selfHandle.IsAllocated)
+                {
+                    _selfHandle.Free();
+                }
             }
 
 

@@ -112,12 +112,12 @@ namespace DalviRel.Security.Win
 					///////////////////
 				case RIPEEventType.RIPE_EVT_DATA_DISCOVERLISTREADY:
 
-                    // Discovery results are ignored while connected or while a connect attempt is
-                    // pending, so a second connect is never started.
+                    // The discovery has ended either way. Its results are ignored while connected
+                    // or while a connect attempt is pending, so a second connect is never started.
+                    ObjRef.isDiscoveryInProgress = false;
                     if (ObjRef.isBoxConnected == true) { break; }
 					if (ObjRef._connectingInProgress == true) break;
 					
-                    ObjRef.isDiscoveryInProgress = false;
                     ObjRef.localDebugMsg("Discover list Ready");
 					
 						//get RIPE box linked-list
@@ -255,9 +255,8 @@ namespace DalviRel.Security.Win
                         id, discoveredSingleBoxData.boxIP, discoveredSingleBoxData.boxName, discoveredSingleBoxData.adapterIP, discoveredSingleBoxData.adapterName, discoveredSingleBoxData.adapterType));
 
                     _boxesList.Add(discoveredSingleBoxData);
-                    // Dictionary.Add throws if two devices report the same name, and the list is
-                    // then left partly built.
-                    _boxesDic.Add(discoveredSingleBoxData.boxName, id);
+                    // Two devices that report the same name keep the later one's ID.
+                    _boxesDic[discoveredSingleBoxData.boxName] = id;
 
                     nextBoxNode = RIPEGetNextNode(nextBoxNode);
                     isNull = RIPEIsNodeNULL(nextBoxNode);
@@ -288,8 +287,7 @@ namespace DalviRel.Security.Win
 
             public void StartDiscover()
             {
-                // Only one discovery at a time. The flag is cleared when the list is ready, unless
-                // that event is ignored while connected or connecting.
+                // Only one discovery at a time. The flag is cleared when the list is ready.
                 if (isDiscoveryInProgress) return;
 
                 isDiscoveryInProgress = true;
@@ -775,18 +773,26 @@ namespace DalviRel.Security.Win
                 {
                     return;
                 }
-                var jsonParser = new JSONObject(data);
-                string status = jsonParser.GetField("status").str;
-
-                if (status.Equals("error"))
+                try
                 {
-                    float code = jsonParser.GetField("code").n;
-                    string errMessage = jsonParser.GetField("message").str;
-                    Instance.Service.Logger.Log(string.Format("Total Shots Service request error: code={0}, status={1}, message={2}", code, status, errMessage));
-                    return;
-                }
+                    var jsonParser = new JSONObject(data);
+                    string status = jsonParser.GetField("status").str;
 
-                Instance.Service.Logger.Log("Total Shots Counter Add Request Success! Counter = " + Data.ClientShotCount);
+                    if (status.Equals("error"))
+                    {
+                        float code = jsonParser.GetField("code").n;
+                        string errMessage = jsonParser.GetField("message").str;
+                        Instance.Service.Logger.Log(string.Format("Total Shots Service request error: code={0}, status={1}, message={2}", code, status, errMessage));
+                        return;
+                    }
+
+                    Instance.Service.Logger.Log("Total Shots Counter Add Request Success! Counter = " + Data.ClientShotCount);
+                }
+                catch (Exception ex)
+                {
+                    Instance.Service.Logger.LogError("Exception in TotalShotsCounter during parsing response. Error = " + ex.Message);
+                    Instance.Service.Logger.LogError("Response: " + data);
+                }
             }
 
             void MakeAddRequest()

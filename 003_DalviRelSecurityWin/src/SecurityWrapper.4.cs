@@ -626,6 +626,7 @@ namespace DalviRel.Security.Win
                 {
 					_started = true;
 					_isDone = false;
+					_error = null;
 					// Replaces the process-wide certificate callback; it accepts a server only
 					// when there are no SSL policy errors, and this affects every request in the
 					// process.
@@ -642,10 +643,8 @@ namespace DalviRel.Security.Win
 				}
                 catch (WebException ex)
                 {
-                    // Clearing _started means Update never looks at _error for this failure, so
-                    // neither callback is invoked.
+                    // _started stays set, so Update reports this failure to the fail callback.
                     _isDone = true;
-                    _started = false;
 
                     _error = ex.Message;
                 }
@@ -667,12 +666,14 @@ namespace DalviRel.Security.Win
                     var streamResponse = resp.GetResponseStream();
                     StreamReader streamRead = new StreamReader(streamResponse);
                     var responseString = streamRead.ReadToEnd();
+                    resp.Close();
                     _result = responseString;
                     _isDone = true;
                 }
                 catch(Exception e)
                 {
                     Instance.Service.Logger.LogError(e.Message);
+                    _error = e.Message;
                     _isDone = true;
                 }
             }
@@ -751,8 +752,6 @@ namespace DalviRel.Security.Win
                         return;
                     }
 
-                    // _error is never cleared by Reset, so once set every later completed request
-                    // also reports failure.
                     _callResult(_result);
                     Reset();
                     return;

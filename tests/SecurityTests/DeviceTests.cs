@@ -64,6 +64,9 @@ namespace SecurityTests
             using (Host host = UnitHost(true))
             {
                 SecurityWrapper wrapper = host.Start();
+                // The unit's events still reach the wrapper after a garbage collection.
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
                 bool ready = false, armed = false;
                 wrapper._device.OnDeviceReady += () => ready = true;
                 wrapper._device.OnDeviceArmed += () => armed = true;
@@ -71,7 +74,7 @@ namespace SecurityTests
                 Assert.True(ready);
                 Assert.True(wrapper.IsConnected);
                 Assert.Equal(Serial, wrapper.GetSerial());
-                Assert.Equal(string.Format("{0:N3}", 1 + 2), wrapper.GetFWVersion());
+                Assert.Equal("1.2", wrapper.GetFWVersion());
             }
 
             using (Host host = UnitHost(false))
@@ -169,8 +172,13 @@ namespace SecurityTests
                 SecurityWrapper wrapper = host.Start();
                 ShotMode? mode = null;
                 wrapper._device.OnShotModeChanged += value => mode = value;
-                Assert.True(host.RunUntil(() => wrapper.IsConnected && wrapper.GetFWVersion() == string.Format("{0:N3}", 1 + 5), 200));
+                Assert.True(host.RunUntil(() => wrapper.IsConnected && wrapper.GetFWVersion() == "1.5", 200));
                 Assert.True(wrapper._device.IsFWUpgradeAvailable());
+                // The discovery after that upgrade ends while connected; the next upgrade's end
+                // starts one again.
+                Assert.True(host.RunUntil(() => host.LoggedCount("parsing ripe commands RIPE_EVT_DATA_DISCOVERLISTREADY") == 2, 50));
+                wrapper._device.UpdateFirmware();
+                Assert.True(host.RunUntil(() => host.LoggedCount("Start Discover after FW upgrade") == 2, 50));
 
                 RIPEErrType result;
                 wrapper._device.ConnectWiFi("GolfNet", "secret", (int)RIPEEncryptionType.RIPE_ENCRYPTIONTYPE_WPA2, out result);

@@ -87,9 +87,14 @@ namespace SecurityTests
 
         public bool Logged(string text)
         {
+            return LoggedCount(text) > 0;
+        }
+
+        public int LoggedCount(string text)
+        {
             lock (_log)
             {
-                return _log.Any(line => line.Contains(text));
+                return _log.Count(line => line.Contains(text));
             }
         }
 

@@ -227,6 +227,27 @@ namespace SecurityTests
         }
 
         [Fact]
+        public void ShotCount_ServiceRefusesTheConnection_TheRequestFails_AndTheNextRequestStillGoesThrough()
+        {
+            FixedReplyServer closed = new FixedReplyServer(null);
+            closed.Dispose();
+            using (ServicesServer server = new ServicesServer())
+            using (Host host = Host.Emulated(Serial, false, Membership("Smith", 100)))
+            {
+                server.Start(0);
+                host.NetworkState = NetworkState.None;
+                host.Options.ShotCounterServiceUrl = closed.Url;
+                host.Start();
+                host.SetConnected(true);
+                Assert.True(host.RunUntil(() => host.Logged("Total Shots Counter Get Request Failed!"), 200));
+
+                host.Options.ShotCounterServiceUrl = server.ShotCounterBaseUrl;
+                Assert.True(host.RunUntil(() => host.Logged("Total Shots Counter Add Request Success!"), 200));
+                Assert.Equal("100", ServiceRecord(server)["clientShotCount"]);
+            }
+        }
+
+        [Fact]
         public void ShotCount_ServiceTimeout_FallsBackToTheUnitsCount()
         {
             using (FixedReplyServer server = new FixedReplyServer(null))
