@@ -1,4 +1,4 @@
-// The example host: does Unity's part for 001_part on the stand-in (stubs/Unity). It builds the scene
+// The example host: does Unity's part for App/ on the stand-in (stubs/Unity). It builds the scene
 // in code (objects made and fields wired as a scene file would), runs the player loop and takes typed
 // lines on standard input. Options and sample input: README, "Run the app".
 using System;

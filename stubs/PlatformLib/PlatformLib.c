@@ -1,7 +1,7 @@
 /* Stand-in for PlatformLib, the native device library (the RIPE SDK) of the launch monitor unit.
  * The real library and unit can't be had here; this is written from its callers
- * (003_DalviRelSecurityWin RipeUnityInterface) and holds only the functions they call.
- * Struct layouts and enum values follow 002_DalviRelSecurity/src/RIPE.cs.
+ * (DalviRel.Security.Win RipeUnityInterface) and holds only the functions they call.
+ * Struct layouts and enum values follow DalviRel.Security/RIPE.cs.
  * One simulated unit; events go to the callback from the library's own thread, in order.
  * Environment (read when needed): PLATFORMLIB_SERIAL, PLATFORMLIB_FW, PLATFORMLIB_FW_UPDATE,
  * PLATFORMLIB_BOX_NAME, PLATFORMLIB_BATTERY, PLATFORMLIB_CHARGING, PLATFORMLIB_AP_MODE,

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's static services (Time, Debug, Application, PlayerPrefs), Texture/Texture2D
-// and UnityEngine.Serialization, written from the callers in 001_part.
+// and UnityEngine.Serialization, written from the callers in App/.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's value types (Vector3, Color, Color32, Mathf), written from the callers in 001_part.
+// Stand-in for UnityEngine's value types (Vector3, Color, Color32, Mathf), written from the callers in App/.
 using System;
 using System.Globalization;
 

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.MonoBehaviour and its coroutines (Coroutine, WaitForSeconds),
-// written from the callers in 001_part. Coroutines are stepped by PlayerLoop after Update.
+// written from the callers in App/. Coroutines are stepped by PlayerLoop after Update.
 using System.Collections;
 using System.Collections.Generic;
 

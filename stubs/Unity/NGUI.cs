@@ -1,5 +1,5 @@
 // Stand-in for NGUI (UIWidget, UILabel, UISprite, UITexture, UIToggle, UIButton, UIAnchor,
-// NGUITools, TweenColor), written from the callers in 001_part. Nothing is drawn: widgets keep
+// NGUITools, TweenColor), written from the callers in App/. Nothing is drawn: widgets keep
 // their text, colour and alpha, which PlayerLoop.DescribeScreen lists.
 using UnityEngine;
 

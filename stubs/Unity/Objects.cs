@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's object model (Object, GameObject, Component, Transform, Behaviour),
-// written from the callers in 001_part. Messages (Awake, OnEnable, ...) are found by name through
+// written from the callers in App/. Messages (Awake, OnEnable, ...) are found by name through
 // reflection, as Unity does; PlayerLoop drives them.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop, written from what the 001_part scripts expect of it.
+// Stand-in for Unity's player loop, written from what the App/ scripts expect of it.
 // A host builds GameObjects and wires their fields, then calls Begin (Awake and OnEnable per object,
 // in build order), then Frame: Start for new behaviours, FixedUpdate, Update, then coroutines.
 // SetActive and enabled raise OnEnable/OnDisable (and a first Awake) once Begin has run.

@@ -1,4 +1,4 @@
-// Stand-in for iTween (MoveTo, Hash), written from the callers in 001_part. A MoveTo adds an
+// Stand-in for iTween (MoveTo, Hash), written from the callers in App/. A MoveTo adds an
 // iTween component to its target that moves it linearly over "time" seconds (from "x", "y", "z";
 // positions are local, the callers pass "islocal" true), then sends "oncomplete" to the target by SendMessage and removes itself.
 using System;
