@@ -6,6 +6,15 @@ namespace DalviRel.Security.Win
 {
     public partial class SecurityWrapper
     {
+        public enum ShotErrorType
+        {
+            SHOT_SUCCESS = 0,
+            SHOT_TOTAL_SPEED_CONFIDENCE_NOT_VALID = 1,
+            SHOT_LAUNCH_ANGLE_CONFIDENCE_NOT_VALID = 2,
+            SHOT_HORIZONTAL_ANGLE_CONFIDENCE_NOT_VALID = 3,
+            SHOT_MEASUREMENT_CONFIDENCE_NOT_VALID = 4
+        };
+
         /// <summary>
         /// The unit the wrapper talks to: the real one (Device) or the DeviceEmulator. Each event
         /// adds to its invoker, which starts with an empty handler, so raising an event with no

@@ -1,11 +1,8 @@
 using System;
-using System.Runtime.InteropServices;
-using System.Text;
-using DalviRel.Security;
-using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
-using System.Security.Cryptography;
+using System.IO;
+using System.Net;
+using System.Net.Security;
 using DalviRel.Security.Interfaces;
 using DalviRel.Security.JSON;
 
@@ -13,415 +10,8 @@ namespace DalviRel.Security.Win
 {
     public partial class SecurityWrapper
     {
-        public partial class RipeUnityInterface
-        {
-            private readonly Dictionary<string, uint> _boxesDic = new Dictionary<string, uint>();
-            private readonly List<RIPECommBoxDataParamsType> _boxesList = new List<RIPECommBoxDataParamsType>();
-            
-            #region Listeners
-
-            public void HandleRipeEvent(RipeUnityInterface ObjRef, RIPEEventType latestEvent)
-            {
-                ObjRef.RunListeners(latestEvent);
-                var number = RIPEErrType.RIPE_ERR_SUCCESS;
-
-                if (latestEvent != RIPEEventType.RIPE_EVT_DATA_ACTUALBOXSTATUSREADY)
-                {
-                    ObjRef.localDebugMsg("parsing ripe commands " + latestEvent);
-                }
-                ObjRef.m_Event = latestEvent;
-                
-                switch (latestEvent) 
-				{
-                    ///////////////////
-				case RIPEEventType.RIPE_EVT_CONNECTED:
-                        SecurityWrapper.Instance.Service.Logger.Log("Connected");
-                        // The AP-mode state is reset to -1 until the next status event reports the
-                        // real value.
-                        ObjRef.m_boxAPModeState = -1;
-						ObjRef.isBoxConnected = true;
-						ObjRef._connectingInProgress = false;
-
-					break;			
-					///////////////////
-				case RIPEEventType.RIPE_EVT_CONNECTIONLOST:	
-						ObjRef.isBoxConnected = false;
-						
-					break;
-
-					///////////////////
-				case RIPEEventType.RIPE_EVT_DATA_ACTUALBOXSTATUSREADY:
-
-					RIPEGetBoxStatusData(ObjRef.RipeHandle, ref ObjRef.m_boxParams);
-                    
-                    ObjRef.m_boxAPModeState = ObjRef.m_boxParams.isBoxInAPMode;
-
-                    ObjRef.OnBoxStatusUpdate(ObjRef.m_boxParams);
-
-					break;						
-	
-					///////////////////
-				case RIPEEventType.RIPE_EVT_DATA_USERPERSISTENTDATA_READY:
-						SecurityWrapper.Instance.Service.Logger.Log("RIPE_EVT_DATA_USERPERSISTENTDATA_READY");
-					break;	
-
-					///////////////////
-				case RIPEEventType.RIPE_EVT_DATA_TRIGGERDETECTED :
-                        SecurityWrapper.Instance.Service.Logger.Log("RIPE_EVT_DATA_TRIGGERDETECTED");
-                        // The local shot counter counts triggers, not completed measurements, so a
-                        // shot without spin data still counts.
-                        ObjRef.m_shotCounter++;
-                        ObjRef.isTriggerDetected = true;
-                        // Both readiness flags are cleared so that data from the previous shot is
-                        // not read as data for this one.
-                        ObjRef.isSpeedReady = false;
-						ObjRef.isSpinReady = false;
-                        ObjRef.OnTriggerDetected();
-						break;			
-
-					///////////////////
-				case RIPEEventType.RIPE_EVT_DATA_SPEEDREADY :
-                        RIPEGetSpeedReadyData(ObjRef.RipeHandle, ref ObjRef.m_speedParams);
-
-                        SecurityWrapper.Instance.Service.Logger.Log(string.Format("Speed params: horizontalAngle={0}, launchAngle={1}, totalSpeed={2}, horAngleConfidence={3}, launchAngleConfidence={4}, totalSpeedConfidence={5}",
-                            ObjRef.m_speedParams.horizontalAngle, ObjRef.m_speedParams.launchAngle, ObjRef.m_speedParams.totalSpeed,
-                            ObjRef.m_speedParams.horizontalAngleConfidence, ObjRef.m_speedParams.launchAngleConfidence, ObjRef.m_speedParams.totalSpeedConfidence));
-
-                        ObjRef.isSpeedReady = true;
-						break;			
-
-
-				case RIPEEventType.RIPE_EVT_DATA_SPINREADYv2 :
-                        number = RIPEGetSpinReadyData(ObjRef.RipeHandle, ref ObjRef.m_spinParams);
-
-                        // Re-arms right after spin data arrives, so the next shot is accepted
-                        // without user action.
-                        if (SecurityWrapper.Instance.Service.Options.AutoArm)
-                        {
-                            ObjRef.SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_ARM);
-                        }
-
-                        SecurityWrapper.Instance.Service.Logger.Log(string.Format("Speed params: backSpin={0}, sideSpin={1}, spinAxis={2}, totalSpin={3}, measurementConfidence={4}",
-                            ObjRef.m_spinParams.backSpin, ObjRef.m_spinParams.sideSpin, ObjRef.m_spinParams.spinAxis, ObjRef.m_spinParams.totalSpin, ObjRef.m_spinParams.measurementConfidence));
-
-                        ObjRef.isSpinReady = true;
-						// Spin data ends a shot, so the trigger flag is cleared here.
-						ObjRef.isTriggerDetected = false;
-						break;							
-
-					///////////////////
-				case RIPEEventType.RIPE_EVT_DATA_DISCOVERLISTREADY:
-
-                    // The discovery has ended either way. Its results are ignored while connected
-                    // or while a connect attempt is pending, so a second connect is never started.
-                    ObjRef.isDiscoveryInProgress = false;
-                    if (ObjRef.isBoxConnected == true) { break; }
-					if (ObjRef._connectingInProgress == true) break;
-					
-                    ObjRef.localDebugMsg("Discover list Ready");
-					
-						//get RIPE box linked-list
-                    number = RIPEGetDiscoveredBoxList(ObjRef.RipeHandle, ref ObjRef.m_pboxHeadNode);//get box list head node
-                    ObjRef.GetAllAvailableDevices(ObjRef.m_pboxHeadNode);
-
-                    ObjRef.m_pboxNextNode = ObjRef.m_pboxHeadNode;
-                    // Auto-connect goes only to the head of the list. With an empty list or
-                    // auto-connection off, discovery is restarted, so this case repeats until a
-                    // device is found.
-                    if (RIPEIsNodeNULL(ObjRef.m_pboxNextNode) != 1 && SecurityWrapper.Instance.Service.Options.AutoConnection) //if we are at least have one available box
-                    {
-                        RIPEGetBoxData(ObjRef.m_pboxNextNode, ref ObjRef.m_boxData);
-                        ObjRef.nodeID = RIPEGetBoxNodeID(ObjRef.m_pboxNextNode);
-                        
-                        SecurityWrapper.Instance.Service.Logger.Log("Head node from RIPEGetBoxNodeID: " + ObjRef.nodeID);
-
-						// Set before connecting so that list events arriving meanwhile are
-						// dropped. It is cleared again on RIPE_EVT_CONNECTED.
-						ObjRef._connectingInProgress = true;
-                        ObjRef.IsFWUpgradeAvailable = false;
-                        
-							
-                        number = RIPEBoxConnect(ObjRef.RipeHandle, ObjRef.nodeID);
-                        ObjRef.localDebugMsg("try to connect, result:" + number);
-                    }
-                    else
-                    {                        
-                        ObjRef.localDebugMsg("try to discover");
-                        number = RIPEDiscover(ObjRef.RipeHandle);
-                    }					
-					break;					
-										
-
-					///////////////////
-				case RIPEEventType.RIPE_EVT_DEVICEREADY:
-                    // Commands are refused with an invalid-state result until this event arrives;
-                    // see SendBoxCommand.
-                    ObjRef._isBoxReadyToReceiveCommands = true;
-                    ObjRef.OnDeviceReady();
-                        if (SecurityWrapper.Instance.Service.Options.AutoArm)
-                        {
-                            number = ObjRef.SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_ARM);
-                        }
-
-                        ObjRef.isTriggerDetected = false;
-						break;							
-
-
-					///////////////////
-				case RIPEEventType.RIPE_EVT_OTA_UPDATE_AVAILABLE:
-
-					SecurityWrapper.Instance.Service.Logger.Log("FW is available");
-                    ObjRef.IsFWUpgradeAvailable = true;
-
-						// The firmware upgrade command goes straight to the native call, bypassing
-						// the readiness check and the callbacks in SendBoxCommand.
-						number = RIPESendBoxCommand(ObjRef.RipeHandle, RIPEBoxCmdType.RIPE_BOXCMD_UPGRADEFIRMWARE);
-						if(number == RIPEErrType.RIPE_ERR_SUCCESS)
-						{
-							SecurityWrapper.Instance.Service.Logger.Log("FW was updated") ;
-						}
-
-					break;			
-
-
-
-
-					///////////////////
-				case RIPEEventType.RIPE_EVT_UPGRADEFIRMWARE_SUCCESS:										
-				case RIPEEventType.RIPE_EVT_UPGRADEFIRMWARE_FAILED:
-                    SecurityWrapper.Instance.Service.Logger.Log("FW upgrade ended. Result: " + latestEvent);
-                        
-                        // A discovery is started after any upgrade result, success or failure,
-                        // when connected and no discovery is running.
-                        if (ObjRef.isBoxConnected && !ObjRef.isDiscoveryInProgress)
-                        {
-                            SecurityWrapper.Instance.Service.Logger.Log("Start Discover after FW upgrade");
-                            ObjRef.StartDiscover();  
-                        }
-
-					break;						
-
-					///////////////////
-					default:		//handle all the events that we won't support
-                        ObjRef.localDebugMsg("EVT not handled: " + latestEvent);
-					break;
-				}
-            }
-
-            /// <summary>
-            /// The handle is expected to be a GCHandle pointing to this interface. The GCHandle
-            /// must stay allocated for as long as native code may raise events.
-            /// </summary>
-            public void RipeEventHandler(IntPtr handle, RIPEEventType latestEvent)
-            {
-                GCHandle gch = GCHandle.FromIntPtr(handle);
-                RipeUnityInterface ObjRef = (RipeUnityInterface)gch.Target;
-                HandleRipeEvent(ObjRef, latestEvent);
-            }
-
-            /// <summary>
-            /// The event arrives as a decimal string. Non-numeric text is logged and dropped.
-            /// </summary>
-            public void RipeUnityEventHandler(string eventNumberStr)
-            {
-				Int32 eventNumber;
-				if(Int32.TryParse(eventNumberStr, out eventNumber))
-				{
-					RIPEEventType eventType = (RIPEEventType)eventNumber;
-                    HandleRipeEvent(this, eventType);
-				} else
-				{
-					localDebugMsg("RipeUnityEventHandler Error converting event string : "+eventNumberStr);
-				}
-            }
-
-            /// <summary>
-            /// Rebuilds both collections from the native linked list. An empty list leaves them
-            /// empty.
-            /// </summary>
-            private void GetAllAvailableDevices(IntPtr pheadBoxNode)
-            {
-                _boxesDic.Clear();
-                _boxesList.Clear();
-
-                var nextBoxNode = pheadBoxNode;
-                var isNull = RIPEIsNodeNULL(nextBoxNode);
-                while (isNull == 0)
-                {
-                    var id = RIPEGetBoxNodeID(nextBoxNode);
-                    var discoveredSingleBoxData = new RIPECommBoxDataParamsType();
-                    RIPEGetBoxData(nextBoxNode, ref discoveredSingleBoxData);
-                    SecurityWrapper.Instance.Service.Logger.Log(string.Format("Device: ID={0}, boxIP={1}, boxName={2}, adapterIP={3}, adapterName={4}, adapterType={5}",
-                        id, discoveredSingleBoxData.boxIP, discoveredSingleBoxData.boxName, discoveredSingleBoxData.adapterIP, discoveredSingleBoxData.adapterName, discoveredSingleBoxData.adapterType));
-
-                    _boxesList.Add(discoveredSingleBoxData);
-                    // Two devices that report the same name keep the later one's ID.
-                    _boxesDic[discoveredSingleBoxData.boxName] = id;
-
-                    nextBoxNode = RIPEGetNextNode(nextBoxNode);
-                    isNull = RIPEIsNodeNULL(nextBoxNode);
-                }
-            }
-
-            public List<RIPECommBoxDataParamsType> GetDevices()
-            {
-                // Returns a copy, so callers cannot change the internal list.
-                var devices = new List<RIPECommBoxDataParamsType>(_boxesList);
-                return devices;
-            }
-
-            public void ConnectToDevice(string boxName)
-            {
-                // Unknown names are ignored without any error.
-                if (_boxesDic.ContainsKey(boxName))
-                {
-                    SecurityWrapper.Instance.Service.Logger.Log("Manually connect to device with ID: " + _boxesDic[boxName] + " and name " + boxName);
-                    _connectingInProgress = true;
-                    RIPEBoxConnect(RipeHandle, _boxesDic[boxName]);
-                }
-            }
-
-            #endregion
-
-            #region Public Methods
-
-            public void StartDiscover()
-            {
-                // Only one discovery at a time. The flag is cleared when the list is ready.
-                if (isDiscoveryInProgress) return;
-
-                isDiscoveryInProgress = true;
-                var number = RIPEDiscover(RipeHandle);
-                localDebugMsg("RIPEDiscover returned : " + number);
-            }
-
-            public int RIPEHelperReturnCurrentEvent()
-			{					
-				return (int) m_Event;
-			}
-
-            public void StartRifFile()
-            {
-            }
-
-            #endregion
-
-            #region Private Methods
-
-            public void localDebugMsg(object msg)
-            {
-                SecurityWrapper.Instance.Service.Logger.Log("+++" + msg);
-            }
-
-            public RIPEErrType alignmentModeToggle(bool alignmentOn)
-            {
-                if (alignmentOn)
-                {
-                    return SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_ALIGNMENT);
-                }
-
-                return SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_CLEARALIGNMENT);
-            }
-
-            public RIPEErrType setWiFiSSID(string ssid, string pass, RIPEEncryptionType encryption)
-            {
-                var newNetworkConfig = new RIPENetworkConfigType();
-                newNetworkConfig.nodeToConfig = 1;
-                newNetworkConfig.SSID = ssid;
-                newNetworkConfig.encryptionType = encryption;
-                // A password is set only for encrypted networks.
-                if (encryption != RIPEEncryptionType.RIPE_ENCRYPTIONTYPE_NONE)
-                {
-                    newNetworkConfig.password = pass;
-                }
-
-
-                // Resets to the default configuration, then writes the new network settings, then
-                // pushes them to the device. Only the result of the final step is returned.
-                var number = SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_DEFAULTCONFIG);
-                RIPEBoxSetNetworkConfig(RipeHandle, ref newNetworkConfig);
-                number = SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_SETTINGSTOBOX);
-
-                if (number != RIPEErrType.RIPE_ERR_SUCCESS)
-                {
-                    return number;
-                }
-
-                return number;
-            }
-
-            public RIPEBoxStaticParamsType getStaticParams()
-            {
-                RIPEBoxStaticParamsType params1 = new RIPEBoxStaticParamsType();
-
-                // When no device is connected, returns a default-constructed struct.
-                if (IsBoxConnected())
-                {
-                    RIPEGetBoxStaticData(RipeHandle, ref params1);
-                    return params1;
-                }
-
-                return params1;
-            }
-
-            public void RIPEHelperGetBoxParams(out RIPEHelperBoxParams state)
-            {
-                state.batteryPercent = m_boxParams.batteryPercent;
-                state.boxRoll = m_boxParams.boxRoll;
-                state.boxTilt = m_boxParams.boxTilt;
-                state.chargingState = (int) m_boxParams.chargingState;
-                state.isBoxInAPMode = m_boxParams.isBoxInAPMode;
-                state.rssiLevel = m_boxParams.rssiLevel;
-            }
-
-            public System.Action OnTriggerDetected = delegate { };
-            public System.Action<RIPEBoxParamsType> OnBoxStatusUpdate = delegate { };
-            public System.Action OnDeviceReady = delegate { };
-            public System.Action<ShotMode> OnShotModeChanged = delegate { };
-            public System.Action OnDeviceArmed = delegate { };
-
-            public RIPEErrType SendBoxCommand(RIPEBoxCmdType cmdType)
-            {
-                // Every command is refused until RIPE_EVT_DEVICEREADY arrives.
-                if (!_isBoxReadyToReceiveCommands) 
-                {
-                    SecurityWrapper.Instance.Service.Logger.LogWarning("Device is not ready to receive box commands, please wait and try again.");
-                    return RIPEErrType.RIPE_ERR_INVALID_DEVICE_STATE;
-                }
-
-                var result = RIPESendBoxCommand(RipeHandle, cmdType);
-                switch (cmdType)
-                {
-                    // Shot-mode and armed callbacks fire only when the device accepted the
-                    // command.
-                    case RIPEBoxCmdType.RIPE_BOXCMD_CHIP:
-                    case RIPEBoxCmdType.RIPE_BOXCMD_CLUB:
-                        {
-                            if (result == RIPEErrType.RIPE_ERR_SUCCESS)
-                            {
-                                ShotMode mode = cmdType == RIPEBoxCmdType.RIPE_BOXCMD_CHIP ? ShotMode.ChipMode : ShotMode.ClubMode;
-                                OnShotModeChanged(mode);
-                            }
-                        } break;
-                    case RIPEBoxCmdType.RIPE_BOXCMD_ARM:
-                        {
-                            if (result == RIPEErrType.RIPE_ERR_SUCCESS)
-                            {
-                                OnDeviceArmed();
-                            }
-                        } break;
-                }
-                
-
-                return result;
-            }
-
-            #endregion
-
-            private readonly List<Action<RIPEEventType>> _ripeEventListeners = new List<System.Action<RIPEEventType>>();
-        }
-
-        private partial class TotalShotsCounter : IUpdatable
+        #region Total shots
+        private class TotalShotsCounter : IUpdatable
         {
             /// <summary>
             /// Number of shots by which the client count may run ahead of device memory before a
@@ -852,6 +442,250 @@ namespace DalviRel.Security.Win
                         ClientShotCount = deviceShotCount, ClientShotCountDate = deviceShotCountDate});
                 }
             }
+
+            private void Serialize()
+            {
+                var json = new JSONObject();
+
+                foreach (var tsd in _totalShotsLocal)
+                {
+                    var temp = new JSONObject();
+                    temp.AddField("deviceTotalShots", tsd.Value.DeviceShotCount);
+                    // "G" writes the general date and time in the current culture, so reading it
+                    // back depends on the same culture.
+                    temp.AddField("deviceTotalShotsDate", tsd.Value.DeviceShotCountDate.ToString("G"));
+                    temp.AddField("clientTotalShots", tsd.Value.ClientShotCount);
+                    temp.AddField("clientTotalShotsDate", tsd.Value.ClientShotCountDate.ToString("G"));
+                    // One JSON entry per device key, holding both device and client counts with
+                    // their dates.
+                    json.AddField(tsd.Key, temp);
+                }
+
+                Instance.Service.Saver.SetString(TotalShotsKey, json.ToString());
+            }
         }
+
+        private class TotalShotsData
+        {
+            public short DeviceShotCount;
+            public DateTime DeviceShotCountDate;
+            public short ClientShotCount;
+            public DateTime ClientShotCountDate;
+
+            /// <summary>
+            /// Dates start at 1970-01-01 so a device with no recorded shots still has a defined,
+            /// early date.
+            /// </summary>
+            public TotalShotsData()
+            {
+                DeviceShotCount = 0;
+                DeviceShotCountDate = new DateTime(1970, 1, 1);
+                ClientShotCount = 0;
+                ClientShotCountDate = new DateTime(1970, 1, 1);
+            }
+        }
+
+        private class TotalShotsService : IUpdatable
+        {
+            const string BaseUrl = "https://shotcounter.example/api4/device/session/";
+            string BaseGetUrl { get { return (Instance.Service.Options.ShotCounterServiceUrl ?? BaseUrl) + "get_shot_count.php?"; } }
+            string BaseAddUrl { get { return (Instance.Service.Options.ShotCounterServiceUrl ?? BaseUrl) + "add_shot_count.php?"; } }
+
+            const float waitTime = 10;
+            bool _started;
+            bool _isDone;
+            
+            string _result;
+            string _error;
+            Action<string> _callResult;
+            Action _failAction;
+
+            HttpWebRequest request;
+       
+            float waitingTime;
+
+            public TotalShotsService()
+            {
+                _started = false;
+
+                waitingTime = 0f;
+            }
+
+            private void Call(string url, Action<string> resultCallback, Action failAction)
+            {
+                if (Instance.Service.NetworkState == NetworkState.TransmissionStopped)
+                {
+                    Instance.Service.Logger.Log("TotalShotsService. Internet is not available. Fail request.");
+                    failAction?.Invoke();
+                    return;
+                }
+
+                // Only one request at a time; a second call while one is running is dropped
+                // without calling either callback.
+                if (_started == true)
+                    return;
+                      
+                _callResult = resultCallback;
+                _failAction = failAction;
+
+                Instance.Service.Logger.Log("TotalShotsService request: " + url);
+
+                try
+                {
+					_started = true;
+					_isDone = false;
+					_error = null;
+					// Replaces the process-wide certificate callback; it accepts a server only
+					// when there are no SSL policy errors, and this affects every request in the
+					// process.
+					System.Net.ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => {
+						return errors == SslPolicyErrors.None;
+					};
+					
+                    request = (HttpWebRequest)WebRequest.Create(url);
+
+					RequestState rs = new RequestState();
+					rs.request = request;
+
+					request.BeginGetResponse(new AsyncCallback(ResponseCallback), rs);
+				}
+                catch (WebException ex)
+                {
+                    // _started stays set, so Update reports this failure to the fail callback.
+                    _isDone = true;
+
+                    _error = ex.Message;
+                }
+            }
+
+            /// <summary>
+            /// Runs on a thread-pool thread, so it only stores the result and flag; the callbacks
+            /// are invoked later from Update on the caller's loop.
+            /// </summary>
+            void ResponseCallback(IAsyncResult ar)
+            {
+                try
+                {
+                    Instance.Service.Logger.Log("In TotalShotsService response callback.");
+                    RequestState rs = (RequestState)ar.AsyncState;
+
+                    HttpWebResponse resp = (HttpWebResponse)rs.request.EndGetResponse(ar);
+
+                    var streamResponse = resp.GetResponseStream();
+                    StreamReader streamRead = new StreamReader(streamResponse);
+                    var responseString = streamRead.ReadToEnd();
+                    resp.Close();
+                    _result = responseString;
+                    _isDone = true;
+                }
+                catch(Exception e)
+                {
+                    Instance.Service.Logger.LogError(e.Message);
+                    _error = e.Message;
+                    _isDone = true;
+                }
+            }
+
+            /// <summary>
+            /// _result and _isDone are kept, but Call sets _isDone to false again before the next
+            /// request.
+            /// </summary>
+            void Reset()
+            {
+                _started = false;
+                _callResult = null;
+                _failAction = null;
+                waitingTime = 0;
+            }
+            
+            /// <summary>
+            /// Checks the network itself too, so offline callers fail before the URL is built.
+            /// </summary>
+            public void CallGet(string devKey, string esn, Action<string> resultCallback, Action failAction)
+            {
+                if (Instance.Service.NetworkState == NetworkState.TransmissionStopped)
+                {
+                    Instance.Service.Logger.Log("TotalShotsService. Internet is not available. Fail request.");
+                    failAction?.Invoke();
+                    return;
+                }
+
+                // Values are inserted into the query string as given, without URL encoding.
+                var url = BaseGetUrl + string.Format("dev={0}&esn={1}",devKey,esn);
+
+                Call(url, resultCallback, failAction);
+            }
+
+            public void CallAdd(string devKey, string data, Action<string> resultCallback, Action failAction)
+            {
+                if (Instance.Service.NetworkState == NetworkState.TransmissionStopped)
+                {
+                    failAction?.Invoke();
+                    return;
+                }
+
+                var url = BaseAddUrl + string.Format("dev={0}&data={1}", devKey, data);
+
+                Call(url, resultCallback, failAction);
+            }
+
+            #region IUpdatable
+            /// <summary>
+            /// Drives the request from the frame loop: elapsed time accumulates from
+            /// Instance._deltaTime only while a request is started.
+            /// </summary>
+            public void Update()
+            {
+                if (_started == false)
+                    return;
+
+                waitingTime += Instance._deltaTime;
+
+                // Timeout is checked before completion, so a reply arriving after 10 seconds of
+                // accumulated frame time is discarded and the fail callback runs.
+                if (waitingTime >= waitTime)
+                {
+                    Instance.Service.Logger.Log("TotalShotsService. Receiving data from server waiting timeout.");
+                    _failAction?.Invoke();
+                    Reset();
+                }
+                else
+                if (_isDone == true)
+                {
+                    if (string.IsNullOrEmpty(_error) == false)
+                    {
+                        Instance.Service.Logger.Log("TotalShotsService. Shots counter request was fail. Error: " + _error);
+                        _failAction?.Invoke();
+                        Reset();
+                        return;
+                    }
+
+                    _callResult(_result);
+                    Reset();
+                    return;
+                }
+            }
+            #endregion
+        }
+
+        private class TotalShotsServiceEmulator : IUpdatable
+        {
+            public void CallGet(string devKey, string esn, Action<string> resultCallback, Action failAction)
+            {
+                resultCallback("{\"code\":\"0\",\"status\":\"success\",\"data\":{\"data\":{\"COLUMNS\":[\"esn\",\"deviceShotCount\",\"deviceShotCountDate\",\"clientShotCount\",\"clientshotCountDate\",\"clientDate\",\"clientUuid\"],\"DATA\":[]}},\"message\":null}");
+            }
+
+            public void CallAdd(string devKey, string data, Action<string> resultCallback, Action failAction)
+            {
+                resultCallback("{\"code\":\"0\",\"status\":\"success\",\"data\":{},\"message\":null}");
+            }
+
+            #region IUpdatable
+            public void Update()
+            {
+            }
+            #endregion
+        }
+        #endregion
     }
 }

@@ -1,49 +1,16 @@
 using System;
-using System.Runtime.InteropServices;
-using DalviRel.Security.Core;
 using DalviRel.Security.Helpers;
 using DalviRel.Security.Interfaces;
-using DalviRel.Security.JSON;
 using System.Text;
 using System.Collections.Generic;
-using System.Security.Cryptography;
 using System.Net;
 using System.IO;
 using System.Xml;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 
 namespace DalviRel.Security.Win
 {
     public partial class SecurityWrapper
     {
-        #region Anti-piracy
-
-        /// <summary>
-        /// Cdecl matches the native side's calling convention; the event is marshalled as a 4-byte
-        /// integer.
-        /// </summary>
-        [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        public delegate void callBack([System.Runtime.InteropServices.In()] nint handle, [System.Runtime.InteropServices.In()] [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.I4)] RIPEEventType latestEvent);
-
-        /// <summary>
-        /// Sequential layout keeps field order as the native struct expects; the delegate field is
-        /// marshalled as a function pointer, so it must stay referenced while native code can call
-        /// it.
-        /// </summary>
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
-        public struct RIPEInitType
-        {
-            public nint handle;
-
-            public callBack ripeEventSharedFuncPtr;
-
-            public RIPEOperationModeType operationMode;
-
-            public int generateFlightData;
-        }
-
-        #endregion
         #region MMS for demo
 
         private class MMSController : IUpdatable
@@ -531,255 +498,185 @@ namespace DalviRel.Security.Win
 
         #endregion
 
-        #region Total shots
-        private partial class TotalShotsCounter : IUpdatable
+        private class RequestState
         {
-            private void Serialize()
-            {
-                var json = new JSONObject();
-
-                foreach (var tsd in _totalShotsLocal)
-                {
-                    var temp = new JSONObject();
-                    temp.AddField("deviceTotalShots", tsd.Value.DeviceShotCount);
-                    // "G" writes the general date and time in the current culture, so reading it
-                    // back depends on the same culture.
-                    temp.AddField("deviceTotalShotsDate", tsd.Value.DeviceShotCountDate.ToString("G"));
-                    temp.AddField("clientTotalShots", tsd.Value.ClientShotCount);
-                    temp.AddField("clientTotalShotsDate", tsd.Value.ClientShotCountDate.ToString("G"));
-                    // One JSON entry per device key, holding both device and client counts with
-                    // their dates.
-                    json.AddField(tsd.Key, temp);
-                }
-
-                Instance.Service.Saver.SetString(TotalShotsKey, json.ToString());
-            }
-
-        }
-
-        private class TotalShotsData
-        {
-            public short DeviceShotCount;
-            public DateTime DeviceShotCountDate;
-            public short ClientShotCount;
-            public DateTime ClientShotCountDate;
+            // This class stores the request state of the request.
+            public const int BUFFER_SIZE = 8096;
+            public StringBuilder requestData;
+            public byte[] bufferRead;
+            public WebRequest request;
+            public WebResponse response;
+            public Stream responseStream;
 
             /// <summary>
-            /// Dates start at 1970-01-01 so a device with no recorded shots still has a defined,
-            /// early date.
+            /// The read buffer is BUFFER_SIZE (8096) bytes, and the request data starts empty.
             /// </summary>
-            public TotalShotsData()
+            public RequestState()
             {
-                DeviceShotCount = 0;
-                DeviceShotCountDate = new DateTime(1970, 1, 1);
-                ClientShotCount = 0;
-                ClientShotCountDate = new DateTime(1970, 1, 1);
+                bufferRead = new byte[BUFFER_SIZE];
+                requestData = new StringBuilder("");
+                request = null;
+                responseStream = null;
             }
         }
 
-        private class TotalShotsService : IUpdatable
+        private class MMSDataService : IWebService, IUpdatable
         {
-            const string BaseUrl = "https://shotcounter.example/api4/device/session/";
-            string BaseGetUrl { get { return (Instance.Service.Options.ShotCounterServiceUrl ?? BaseUrl) + "get_shot_count.php?"; } }
-            string BaseAddUrl { get { return (Instance.Service.Options.ShotCounterServiceUrl ?? BaseUrl) + "add_shot_count.php?"; } }
+            private HttpWebRequest request;
+            private float waitingTime = 0;
+            private const float waitTime = 25;
 
-            const float waitTime = 10;
-            bool _started;
-            bool _isDone;
+            private bool _Started;
+            private bool _isDone;
+            private string _result;
+            private string _error;
+
+            private readonly Dictionary<string, string> _callParams;
+            private Action<string> _callResult;
+            private Action _failAction;
+            /// <summary>
+            /// Used as BaseUrl unless it is overwritten after construction.
+            /// </summary>
+            public const string DefaultService = "http://connect.example/comm/services/MMS.asmx/";
+
+            public string BaseUrl { get; set; }
             
-            string _result;
-            string _error;
-            Action<string> _callResult;
-            Action _failAction;
-
-            HttpWebRequest request;
-       
-            float waitingTime;
-
-            public TotalShotsService()
+            public MMSDataService()
             {
-                _started = false;
-
-                waitingTime = 0f;
+                BaseUrl = DefaultService;
+                _callParams = new Dictionary<string, string>();
+                _Started = false;
             }
 
-            private void Call(string url, Action<string> resultCallback, Action failAction)
+            /// <summary>
+            /// Merges the parameters into any already set. Existing keys are overwritten, and the
+            /// method always returns true.
+            /// </summary>
+            bool IWebService.SetParams(Dictionary<string, string> callParams)
             {
-                if (Instance.Service.NetworkState == NetworkState.TransmissionStopped)
+                foreach (KeyValuePair<string, string> param in callParams)
                 {
-                    Instance.Service.Logger.Log("TotalShotsService. Internet is not available. Fail request.");
-                    failAction?.Invoke();
+                    _callParams[param.Key] = param.Value;
+                }
+                return true;
+            }
+
+
+            void IWebService.Call(Action<string> resultCallback, Action failAction)
+            {
+                // When the network is in an error state, the fail action runs at once and no
+                // request is made.
+                if (SecurityWrapper.Instance.Service.NetworkState == NetworkState.NetworkErr)
+                {
+                    if (failAction != null) 
+                        failAction();
                     return;
                 }
-
-                // Only one request at a time; a second call while one is running is dropped
-                // without calling either callback.
-                if (_started == true)
+                // Once a request has started, further calls are ignored and keep the callbacks
+                // from the first call.
+                if (_Started) 
                     return;
-                      
+
                 _callResult = resultCallback;
                 _failAction = failAction;
 
-                Instance.Service.Logger.Log("TotalShotsService request: " + url);
-
-                try
+                string fullUrl = BaseUrl;
+                SecurityWrapper.Instance.Service.Logger.Log("number of params :" + _callParams.Count);
+                // Keys are appended in dictionary enumeration order. The "request" entry supplies
+                // the path and the '?', so it has to come before the other pairs for the query to
+                // form.
+                foreach (var key in _callParams.Keys)
                 {
-					_started = true;
-					_isDone = false;
-					_error = null;
-					// Replaces the process-wide certificate callback; it accepts a server only
-					// when there are no SSL policy errors, and this affects every request in the
-					// process.
-					System.Net.ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => {
-						return errors == SslPolicyErrors.None;
-					};
-					
-                    request = (HttpWebRequest)WebRequest.Create(url);
-
-					RequestState rs = new RequestState();
-					rs.request = request;
-
-					request.BeginGetResponse(new AsyncCallback(ResponseCallback), rs);
-				}
-                catch (WebException ex)
-                {
-                    // _started stays set, so Update reports this failure to the fail callback.
-                    _isDone = true;
-
-                    _error = ex.Message;
-                }
-            }
-
-            /// <summary>
-            /// Runs on a thread-pool thread, so it only stores the result and flag; the callbacks
-            /// are invoked later from Update on the caller's loop.
-            /// </summary>
-            void ResponseCallback(IAsyncResult ar)
-            {
-                try
-                {
-                    Instance.Service.Logger.Log("In TotalShotsService response callback.");
-                    RequestState rs = (RequestState)ar.AsyncState;
-
-                    HttpWebResponse resp = (HttpWebResponse)rs.request.EndGetResponse(ar);
-
-                    var streamResponse = resp.GetResponseStream();
-                    StreamReader streamRead = new StreamReader(streamResponse);
-                    var responseString = streamRead.ReadToEnd();
-                    resp.Close();
-                    _result = responseString;
-                    _isDone = true;
-                }
-                catch(Exception e)
-                {
-                    Instance.Service.Logger.LogError(e.Message);
-                    _error = e.Message;
-                    _isDone = true;
-                }
-            }
-
-            /// <summary>
-            /// _result and _isDone are kept, but Call sets _isDone to false again before the next
-            /// request.
-            /// </summary>
-            void Reset()
-            {
-                _started = false;
-                _callResult = null;
-                _failAction = null;
-                waitingTime = 0;
-            }
-            
-            /// <summary>
-            /// Checks the network itself too, so offline callers fail before the URL is built.
-            /// </summary>
-            public void CallGet(string devKey, string esn, Action<string> resultCallback, Action failAction)
-            {
-                if (Instance.Service.NetworkState == NetworkState.TransmissionStopped)
-                {
-                    Instance.Service.Logger.Log("TotalShotsService. Internet is not available. Fail request.");
-                    failAction?.Invoke();
-                    return;
-                }
-
-                // Values are inserted into the query string as given, without URL encoding.
-                var url = BaseGetUrl + string.Format("dev={0}&esn={1}",devKey,esn);
-
-                Call(url, resultCallback, failAction);
-            }
-
-            public void CallAdd(string devKey, string data, Action<string> resultCallback, Action failAction)
-            {
-                if (Instance.Service.NetworkState == NetworkState.TransmissionStopped)
-                {
-                    failAction?.Invoke();
-                    return;
-                }
-
-                var url = BaseAddUrl + string.Format("dev={0}&data={1}", devKey, data);
-
-                Call(url, resultCallback, failAction);
-            }
-
-            #region IUpdatable
-            /// <summary>
-            /// Drives the request from the frame loop: elapsed time accumulates from
-            /// Instance._deltaTime only while a request is started.
-            /// </summary>
-            public void Update()
-            {
-                if (_started == false)
-                    return;
-
-                waitingTime += Instance._deltaTime;
-
-                // Timeout is checked before completion, so a reply arriving after 10 seconds of
-                // accumulated frame time is discarded and the fail callback runs.
-                if (waitingTime >= waitTime)
-                {
-                    Instance.Service.Logger.Log("TotalShotsService. Receiving data from server waiting timeout.");
-                    _failAction?.Invoke();
-                    Reset();
-                }
-                else
-                if (_isDone == true)
-                {
-                    if (string.IsNullOrEmpty(_error) == false)
+                    if (key == "request")
                     {
-                        Instance.Service.Logger.Log("TotalShotsService. Shots counter request was fail. Error: " + _error);
-                        _failAction?.Invoke();
-                        Reset();
-                        return;
+                        fullUrl += _callParams[key] + "?";
                     }
-
-                    _callResult(_result);
-                    Reset();
-                    return;
+                    else
+                    {
+                        fullUrl += key + "=" + _callParams[key] + "&";
+                    }
+                }
+                // Removes the trailing '&' left by the last pair. With BaseUrl ".../", request
+                // "GetData" and id "5", the URL becomes ".../GetData?id=5".
+                if (fullUrl.LastIndexOf('&') == fullUrl.Length - 1)
+                {
+                    fullUrl = fullUrl.Remove(fullUrl.Length - 1);
+                }
+                SecurityWrapper.Instance.Service.Logger.Log(fullUrl);
+                try
+                {
+                    // Only a WebException from creating or starting the request is caught here. It
+                    // sets the error so Update reports failure on its next pass.
+                    request = (HttpWebRequest)WebRequest.Create(fullUrl);
+                    var state = new RequestState();
+                    state.request = request;
+                    request.BeginGetResponse(ResponseCallback, state);
+                    _Started = true;
+                    _isDone = false;
+                }
+                catch (WebException webException)
+                {
+                    _isDone = true;
+                    _Started = false;
+                    _error = webException.Message;
                 }
             }
-            #endregion
-        }
 
-        private class TotalShotsServiceEmulator : IUpdatable
-        {
-            public void CallGet(string devKey, string esn, Action<string> resultCallback, Action failAction)
+            /// <summary>
+            /// Runs on the completion thread. It only stores the body and sets _isDone; the result
+            /// is handed to the caller from Update.
+            /// </summary>
+            private void ResponseCallback(IAsyncResult ar)
             {
-                resultCallback("{\"code\":\"0\",\"status\":\"success\",\"data\":{\"data\":{\"COLUMNS\":[\"esn\",\"deviceShotCount\",\"deviceShotCountDate\",\"clientShotCount\",\"clientshotCountDate\",\"clientDate\",\"clientUuid\"],\"DATA\":[]}},\"message\":null}");
+                try
+                {
+                    RequestState rs = (RequestState)ar.AsyncState;
+                    HttpWebResponse resp = (HttpWebResponse)rs.request.EndGetResponse(ar);
+                    Stream s = resp.GetResponseStream();
+                    StreamReader sr = new StreamReader(s);
+                    _result = sr.ReadToEnd();
+                    _isDone = true;
+                }
+                catch (Exception ex)
+                {
+                    // A failed response marks the call as done with the error text logged, and
+                    // _result left as it was.
+                    SecurityWrapper.Instance.Service.Logger.LogError(ex.Message);
+                    _isDone = true;
+                }
             }
 
-            public void CallAdd(string devKey, string data, Action<string> resultCallback, Action failAction)
-            {
-                resultCallback("{\"code\":\"0\",\"status\":\"success\",\"data\":{},\"message\":null}");
-            }
-
-            #region IUpdatable
+            /// <summary>
+            /// Meant to be called once per frame. waitingTime adds up _deltaTime, and waitTime (25)
+            /// is in the same unit.
+            /// </summary>
             public void Update()
             {
+                waitingTime += SecurityWrapper.Instance._deltaTime;
+                // The timeout is checked before completion, so a result that arrives after the
+                // limit is not passed to the result callback.
+                if (waitingTime >= SecurityWrapper.MMSDataService.waitTime)
+                {
+                    SecurityWrapper.Instance.Service.Logger.Log("Receiving MMS from server waiting timeout.");
+                    if (_failAction != null) _failAction();
+                    return;
+                }
+                if (_isDone)
+                {
+                    // An empty or null _error counts as success, and _result goes to the result
+                    // callback.
+                    if (string.IsNullOrEmpty(_error))
+                    {
+                        _callResult(_result);
+                    }
+                    else
+                    {
+                        SecurityWrapper.Instance.Service.Logger.Log(_error);
+                        if (_failAction != null) _failAction();
+                    }
+                }
             }
-            #endregion
         }
-        #endregion
-
 
         #region Demo mms
 
@@ -793,14 +690,5 @@ namespace DalviRel.Security.Win
             DeviceNotRegisteredBlock
         }
         #endregion
-
-        public enum ShotErrorType
-        {
-            SHOT_SUCCESS = 0,
-            SHOT_TOTAL_SPEED_CONFIDENCE_NOT_VALID = 1,
-            SHOT_LAUNCH_ANGLE_CONFIDENCE_NOT_VALID = 2,
-            SHOT_HORIZONTAL_ANGLE_CONFIDENCE_NOT_VALID = 3,
-            SHOT_MEASUREMENT_CONFIDENCE_NOT_VALID = 4
-        };
     }
 }

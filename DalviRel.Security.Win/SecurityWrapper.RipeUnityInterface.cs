@@ -1,16 +1,8 @@
 #region Using directives
 
 using System;
-using System.IO;
-using System.Net;
 using System.Text;
-using System.Linq;
-using System.Security.Cryptography.X509Certificates;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using DalviRel.Security;
-using DalviRel.Security.Win;
-using DalviRel.Security.Interfaces;
 
 #endregion
 
@@ -18,242 +10,33 @@ namespace DalviRel.Security.Win
 {
     public partial class SecurityWrapper
     {
-        private static partial class LicenseValidator
+        #region Anti-piracy
+
+        /// <summary>
+        /// Cdecl matches the native side's calling convention; the event is marshalled as a 4-byte
+        /// integer.
+        /// </summary>
+        [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        public delegate void callBack([System.Runtime.InteropServices.In()] nint handle, [System.Runtime.InteropServices.In()] [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.I4)] RIPEEventType latestEvent);
+
+        /// <summary>
+        /// Sequential layout keeps field order as the native struct expects; the delegate field is
+        /// marshalled as a function pointer, so it must stay referenced while native code can call
+        /// it.
+        /// </summary>
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        public struct RIPEInitType
         {
-            private static int _gracePeriod = 30; //the number of days we allow the user to use the software if out registered.
-            private static int _registerExpirationPeriod = 30; //the number of days we allow the user to use the software if out registered.
+            public nint handle;
 
-            /// <summary>
-            /// Returns true only when the stored check date is earlier than now, and then moves it
-            /// forward to now. A stored date at or after the current time returns false and leaves
-            /// the date unchanged.
-            /// </summary>
-            private static bool CheckLastLicenseCheckDate(LicenseFile localLicenseFile)
-            {
-                DateTime serverDateTime = DateTime.Now.ToLocalTime();
-                if (localLicenseFile.LastLicenseCheckDate < serverDateTime)
-                {
-                    localLicenseFile.LastLicenseCheckDate = serverDateTime;
-                    return true;
-                }
-                return false;
-            }
+            public callBack ripeEventSharedFuncPtr;
 
-            /// <summary>
-            /// The server's expiration date is copied into the local file before the comparison, so
-            /// the local file takes the server value even when the result is false.
-            /// </summary>
-            private static bool CheckExpirationDate(LicenseFile localLicenseFile, LicenseFile serverLicenseFile)
-            {
-                // make sure the time has not passed since the last upgrade.
-                DateTime serverDateTime = DateTime.Now.ToLocalTime();
+            public RIPEOperationModeType operationMode;
 
-                // This copy is made whatever the outcome, so the local expiration always matches
-                // the server's afterwards.
-                localLicenseFile.ExpirationDate = serverLicenseFile.ExpirationDate;
-                if (localLicenseFile.ExpirationDate < serverDateTime)
-                {
-                    return false;
-                }
-                return true;
-            }
-
-            /// <summary>
-            /// Compares only the date already stored in the local file; nothing is copied or
-            /// changed.
-            /// </summary>
-            private static bool CheckExpirationDate(LicenseFile localLicenseFile)
-            {
-                // make sure the time has not passed since the last upgrade.
-                DateTime serverDateTime = DateTime.Now.ToLocalTime();
-
-                if (localLicenseFile.ExpirationDate < serverDateTime)
-                {
-                    return false;
-                }
-                return true;
-            }
+            public int generateFlightData;
         }
 
-        private class RequestState
-        {
-            // This class stores the request state of the request.
-            public const int BUFFER_SIZE = 8096;
-            public StringBuilder requestData;
-            public byte[] bufferRead;
-            public WebRequest request;
-            public WebResponse response;
-            public Stream responseStream;
-
-            /// <summary>
-            /// The read buffer is BUFFER_SIZE (8096) bytes, and the request data starts empty.
-            /// </summary>
-            public RequestState()
-            {
-                bufferRead = new byte[BUFFER_SIZE];
-                requestData = new StringBuilder("");
-                request = null;
-                responseStream = null;
-            }
-        }
-
-        private class MMSDataService : IWebService, IUpdatable
-        {
-            private HttpWebRequest request;
-            private float waitingTime = 0;
-            private const float waitTime = 25;
-
-            private bool _Started;
-            private bool _isDone;
-            private string _result;
-            private string _error;
-
-            private readonly Dictionary<string, string> _callParams;
-            private Action<string> _callResult;
-            private Action _failAction;
-            /// <summary>
-            /// Used as BaseUrl unless it is overwritten after construction.
-            /// </summary>
-            public const string DefaultService = "http://connect.example/comm/services/MMS.asmx/";
-
-            public string BaseUrl { get; set; }
-            
-            public MMSDataService()
-            {
-                BaseUrl = DefaultService;
-                _callParams = new Dictionary<string, string>();
-                _Started = false;
-            }
-
-            /// <summary>
-            /// Merges the parameters into any already set. Existing keys are overwritten, and the
-            /// method always returns true.
-            /// </summary>
-            bool IWebService.SetParams(Dictionary<string, string> callParams)
-            {
-                foreach (KeyValuePair<string, string> param in callParams)
-                {
-                    _callParams[param.Key] = param.Value;
-                }
-                return true;
-            }
-
-
-            void IWebService.Call(Action<string> resultCallback, Action failAction)
-            {
-                // When the network is in an error state, the fail action runs at once and no
-                // request is made.
-                if (SecurityWrapper.Instance.Service.NetworkState == NetworkState.NetworkErr)
-                {
-                    if (failAction != null) 
-                        failAction();
-                    return;
-                }
-                // Once a request has started, further calls are ignored and keep the callbacks
-                // from the first call.
-                if (_Started) 
-                    return;
-
-                _callResult = resultCallback;
-                _failAction = failAction;
-
-                string fullUrl = BaseUrl;
-                SecurityWrapper.Instance.Service.Logger.Log("number of params :" + _callParams.Count);
-                // Keys are appended in dictionary enumeration order. The "request" entry supplies
-                // the path and the '?', so it has to come before the other pairs for the query to
-                // form.
-                foreach (var key in _callParams.Keys)
-                {
-                    if (key == "request")
-                    {
-                        fullUrl += _callParams[key] + "?";
-                    }
-                    else
-                    {
-                        fullUrl += key + "=" + _callParams[key] + "&";
-                    }
-                }
-                // Removes the trailing '&' left by the last pair. With BaseUrl ".../", request
-                // "GetData" and id "5", the URL becomes ".../GetData?id=5".
-                if (fullUrl.LastIndexOf('&') == fullUrl.Length - 1)
-                {
-                    fullUrl = fullUrl.Remove(fullUrl.Length - 1);
-                }
-                SecurityWrapper.Instance.Service.Logger.Log(fullUrl);
-                try
-                {
-                    // Only a WebException from creating or starting the request is caught here. It
-                    // sets the error so Update reports failure on its next pass.
-                    request = (HttpWebRequest)WebRequest.Create(fullUrl);
-                    var state = new RequestState();
-                    state.request = request;
-                    request.BeginGetResponse(ResponseCallback, state);
-                    _Started = true;
-                    _isDone = false;
-                }
-                catch (WebException webException)
-                {
-                    _isDone = true;
-                    _Started = false;
-                    _error = webException.Message;
-                }
-            }
-
-            /// <summary>
-            /// Runs on the completion thread. It only stores the body and sets _isDone; the result
-            /// is handed to the caller from Update.
-            /// </summary>
-            private void ResponseCallback(IAsyncResult ar)
-            {
-                try
-                {
-                    RequestState rs = (RequestState)ar.AsyncState;
-                    HttpWebResponse resp = (HttpWebResponse)rs.request.EndGetResponse(ar);
-                    Stream s = resp.GetResponseStream();
-                    StreamReader sr = new StreamReader(s);
-                    _result = sr.ReadToEnd();
-                    _isDone = true;
-                }
-                catch (Exception ex)
-                {
-                    // A failed response marks the call as done with the error text logged, and
-                    // _result left as it was.
-                    SecurityWrapper.Instance.Service.Logger.LogError(ex.Message);
-                    _isDone = true;
-                }
-            }
-
-            /// <summary>
-            /// Meant to be called once per frame. waitingTime adds up _deltaTime, and waitTime (25)
-            /// is in the same unit.
-            /// </summary>
-            public void Update()
-            {
-                waitingTime += SecurityWrapper.Instance._deltaTime;
-                // The timeout is checked before completion, so a result that arrives after the
-                // limit is not passed to the result callback.
-                if (waitingTime >= SecurityWrapper.MMSDataService.waitTime)
-                {
-                    SecurityWrapper.Instance.Service.Logger.Log("Receiving MMS from server waiting timeout.");
-                    if (_failAction != null) _failAction();
-                    return;
-                }
-                if (_isDone)
-                {
-                    // An empty or null _error counts as success, and _result goes to the result
-                    // callback.
-                    if (string.IsNullOrEmpty(_error))
-                    {
-                        _callResult(_result);
-                    }
-                    else
-                    {
-                        SecurityWrapper.Instance.Service.Logger.Log(_error);
-                        if (_failAction != null) _failAction();
-                    }
-                }
-            }
-        }
+        #endregion
 
         public partial class RipeUnityInterface
         {
