@@ -181,7 +181,7 @@ namespace DalviRel.Security.Win
             public abstract void ConnectAP(out RIPEErrType errorHandle);
             public abstract void GetMMSData(Action<RIPEErrType> completeAction, Action<RIPEErrType> failAction);
             public abstract void SetMMSData(string data, Action<RIPEErrType> completeAction, Action<RIPEErrType> failAction);
-            public abstract int SetMMSDataToCaсhe(string data);
+            public abstract int SetMMSDataToCache(string data);
             public abstract string GetSerial();
             public abstract string GetFWVersion();
             public abstract bool IsConnected();

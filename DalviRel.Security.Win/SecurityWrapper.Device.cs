@@ -221,7 +221,7 @@ namespace DalviRel.Security.Win
 
             private string RIPEHelperGetFWVersion()
             {
-                return ripeInterface.RIPEHelperGerFWVersion();
+                return ripeInterface.RIPEHelperGetFWVersion();
             }
 
             private List<RIPECommBoxDataParamsType> RIPEHelperGetDevices()

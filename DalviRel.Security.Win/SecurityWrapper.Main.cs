@@ -202,7 +202,7 @@ namespace DalviRel.Security.Win
         {
             if (onlyToCache || !IsConnected)
             {
-                _device.SetMMSDataToCaсhe(data);
+                _device.SetMMSDataToCache(data);
                 return;
             }
 

@@ -16,7 +16,7 @@ namespace DalviRel.Security.Win
             public void HandleRipeEvent(RipeUnityInterface ObjRef, RIPEEventType latestEvent)
             {
                 ObjRef.RunListeners(latestEvent);
-                var number = RIPEErrType.RIPE_ERR_SUCCESS;
+                var result = RIPEErrType.RIPE_ERR_SUCCESS;
 
                 if (latestEvent != RIPEEventType.RIPE_EVT_DATA_ACTUALBOXSTATUSREADY)
                 {
@@ -85,7 +85,7 @@ namespace DalviRel.Security.Win
 
 
 				case RIPEEventType.RIPE_EVT_DATA_SPINREADYv2 :
-                        number = RIPEGetSpinReadyData(ObjRef.RipeHandle, ref ObjRef.m_spinParams);
+                        result = RIPEGetSpinReadyData(ObjRef.RipeHandle, ref ObjRef.m_spinParams);
 
                         // Re-arms right after spin data arrives, so the next shot is accepted
                         // without user action.
@@ -114,7 +114,7 @@ namespace DalviRel.Security.Win
                     ObjRef.localDebugMsg("Discover list Ready");
 					
 						//get RIPE box linked-list
-                    number = RIPEGetDiscoveredBoxList(ObjRef.RipeHandle, ref ObjRef.m_pboxHeadNode);//get box list head node
+                    result = RIPEGetDiscoveredBoxList(ObjRef.RipeHandle, ref ObjRef.m_pboxHeadNode);//get box list head node
                     ObjRef.GetAllAvailableDevices(ObjRef.m_pboxHeadNode);
 
                     ObjRef.m_pboxNextNode = ObjRef.m_pboxHeadNode;
@@ -134,13 +134,13 @@ namespace DalviRel.Security.Win
                         ObjRef.IsFWUpgradeAvailable = false;
                         
 							
-                        number = RIPEBoxConnect(ObjRef.RipeHandle, ObjRef.nodeID);
-                        ObjRef.localDebugMsg("try to connect, result:" + number);
+                        result = RIPEBoxConnect(ObjRef.RipeHandle, ObjRef.nodeID);
+                        ObjRef.localDebugMsg("try to connect, result:" + result);
                     }
                     else
                     {                        
                         ObjRef.localDebugMsg("try to discover");
-                        number = RIPEDiscover(ObjRef.RipeHandle);
+                        result = RIPEDiscover(ObjRef.RipeHandle);
                     }					
 					break;					
 										
@@ -153,7 +153,7 @@ namespace DalviRel.Security.Win
                     ObjRef.OnDeviceReady();
                         if (SecurityWrapper.Instance.Service.Options.AutoArm)
                         {
-                            number = ObjRef.SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_ARM);
+                            result = ObjRef.SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_ARM);
                         }
 
                         ObjRef.isTriggerDetected = false;
@@ -168,8 +168,8 @@ namespace DalviRel.Security.Win
 
 						// The firmware upgrade command goes straight to the native call, bypassing
 						// the readiness check and the callbacks in SendBoxCommand.
-						number = RIPESendBoxCommand(ObjRef.RipeHandle, RIPEBoxCmdType.RIPE_BOXCMD_UPGRADEFIRMWARE);
-						if(number == RIPEErrType.RIPE_ERR_SUCCESS)
+						result = RIPESendBoxCommand(ObjRef.RipeHandle, RIPEBoxCmdType.RIPE_BOXCMD_UPGRADEFIRMWARE);
+						if(result == RIPEErrType.RIPE_ERR_SUCCESS)
 						{
 							SecurityWrapper.Instance.Service.Logger.Log("FW was updated") ;
 						}
@@ -284,8 +284,8 @@ namespace DalviRel.Security.Win
                 if (isDiscoveryInProgress) return;
 
                 isDiscoveryInProgress = true;
-                var number = RIPEDiscover(RipeHandle);
-                localDebugMsg("RIPEDiscover returned : " + number);
+                var result = RIPEDiscover(RipeHandle);
+                localDebugMsg("RIPEDiscover returned : " + result);
             }
 
             public int RIPEHelperReturnCurrentEvent()
@@ -331,30 +331,30 @@ namespace DalviRel.Security.Win
 
                 // Resets to the default configuration, then writes the new network settings, then
                 // pushes them to the device. Only the result of the final step is returned.
-                var number = SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_DEFAULTCONFIG);
+                var result = SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_DEFAULTCONFIG);
                 RIPEBoxSetNetworkConfig(RipeHandle, ref newNetworkConfig);
-                number = SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_SETTINGSTOBOX);
+                result = SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_SETTINGSTOBOX);
 
-                if (number != RIPEErrType.RIPE_ERR_SUCCESS)
+                if (result != RIPEErrType.RIPE_ERR_SUCCESS)
                 {
-                    return number;
+                    return result;
                 }
 
-                return number;
+                return result;
             }
 
             public RIPEBoxStaticParamsType getStaticParams()
             {
-                RIPEBoxStaticParamsType params1 = new RIPEBoxStaticParamsType();
+                RIPEBoxStaticParamsType staticParams = new RIPEBoxStaticParamsType();
 
                 // When no device is connected, returns a default-constructed struct.
                 if (IsBoxConnected())
                 {
-                    RIPEGetBoxStaticData(RipeHandle, ref params1);
-                    return params1;
+                    RIPEGetBoxStaticData(RipeHandle, ref staticParams);
+                    return staticParams;
                 }
 
-                return params1;
+                return staticParams;
             }
 
             public void RIPEHelperGetBoxParams(out RIPEHelperBoxParams state)

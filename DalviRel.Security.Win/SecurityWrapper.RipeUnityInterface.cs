@@ -398,7 +398,7 @@ namespace DalviRel.Security.Win
                 return "";
             }
 
-            public string RIPEHelperGerFWVersion()
+            public string RIPEHelperGetFWVersion()
             {
                 RIPEBoxStaticParamsType staticParams = getStaticParams();
                 // Shown as major.minor, e.g. "1.2".

@@ -98,7 +98,7 @@ namespace DalviRel.Security.Win
                 SecurityWrapper.Instance.Service.Logger.Log("iphone: writing to device completed");
             }
 
-            public override int SetMMSDataToCaсhe(string data)
+            public override int SetMMSDataToCache(string data)
             {
                 m_RIPEMMSData.MMSData = data;
                 m_RIPEMMSData.isMMSDataReady = 1;
@@ -640,7 +640,7 @@ namespace DalviRel.Security.Win
                 #endregion
             }
 
-            public override int SetMMSDataToCaсhe(string data)
+            public override int SetMMSDataToCache(string data)
             {
                 m_RIPEMMSData.MMSData = data;
                 m_RIPEMMSData.isMMSDataReady = 1;
