@@ -43,17 +43,8 @@ public class ArcArrowAnimation : MonoBehaviour {
 
 	public void PoisitionSideArcArrow(float value, int maxAngle) {
 
-		float val;
-
-		if (value>0) 
-		{
-			// Both branches offset by 90, so value 0 puts the arrow straight above the pivot.
-			val = 90+value;
-		}
-		else 
-		{
-			val = 90+value;
-		}
+		// Offset by 90, so value 0 puts the arrow straight above the pivot.
+		float val = 90+value;
 		
 		float x = 0;
 		float y = 0;

@@ -234,7 +234,7 @@ public class NumericDisplayStatic : MonoBehaviour {
             return;
         }
         backSpin.AnimateData(mostRecentFlight.backSpin, backSpinMaxCap);
-        launchAngle.AnimateData(mostRecentFlight.launchAngle, 90);
+        launchAngle.AnimateData(mostRecentFlight.launchAngle, NumericDisplays.launchAngleEuler);
         ballSpeed.AnimateData(mostRecentFlight.totalSpeed, 250);
         clubSpeed.AnimateData (mostRecentFlight.clubSpeed, 250);
         sideAngle.AnimateData(mostRecentFlight.side, sideAngleEuler, 1.5F, true);

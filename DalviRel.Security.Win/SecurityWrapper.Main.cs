@@ -66,7 +66,7 @@ namespace DalviRel.Security.Win
                 Service.Saver.SetString(ClientGuidKey, _clientGuid);
             }
 
-            _device = Service.DebugData != null && Service.DebugData.UseDeviceEmulator ? (AbstractDevice)new DeviceEmulator() : new Device();
+            _device = Service.DebugData != null && Service.DebugData.UseDeviceEmulator ? new DeviceEmulator() : new Device();
             _device.OnDeviceConnected += OnDeviceConnected;
             _device.OnMMSDataReady += OnDeviceMMSDataReady;
             _device.OnShotReady += OnDeviceShotReady;

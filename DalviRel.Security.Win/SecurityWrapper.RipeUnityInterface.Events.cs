@@ -335,11 +335,6 @@ namespace DalviRel.Security.Win
                 RIPEBoxSetNetworkConfig(RipeHandle, ref newNetworkConfig);
                 result = SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_SETTINGSTOBOX);
 
-                if (result != RIPEErrType.RIPE_ERR_SUCCESS)
-                {
-                    return result;
-                }
-
                 return result;
             }
 
@@ -351,7 +346,6 @@ namespace DalviRel.Security.Win
                 if (IsBoxConnected())
                 {
                     RIPEGetBoxStaticData(RipeHandle, ref staticParams);
-                    return staticParams;
                 }
 
                 return staticParams;

@@ -16,15 +16,15 @@ namespace DalviRel.Security.Win
         /// Cdecl matches the native side's calling convention; the event is marshalled as a 4-byte
         /// integer.
         /// </summary>
-        [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        public delegate void callBack([System.Runtime.InteropServices.In()] nint handle, [System.Runtime.InteropServices.In()] [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.I4)] RIPEEventType latestEvent);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        public delegate void callBack([In] nint handle, [In] [MarshalAs(UnmanagedType.I4)] RIPEEventType latestEvent);
 
         /// <summary>
         /// Sequential layout keeps field order as the native struct expects; the delegate field is
         /// marshalled as a function pointer, so it must stay referenced while native code can call
         /// it.
         /// </summary>
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct RIPEInitType
         {
             public nint handle;
@@ -232,13 +232,11 @@ namespace DalviRel.Security.Win
             #endregion
 
             /// <summary>
-            /// Returns the RIPEErrType from StartRIPE cast to int; RIPE_ERR_OTHER is only the
-            /// starting value.
+            /// Returns the RIPEErrType from StartRIPE cast to int.
             /// </summary>
             public int RIPEHelperInit()
             {
-                RIPEErrType ripeError = RIPEErrType.RIPE_ERR_OTHER;
-                ripeError = StartRIPE();
+                RIPEErrType ripeError = StartRIPE();
                 SecurityWrapper.Instance.Service.Logger.Log("RIPEHelperInit 2\\n");
                 return (int)ripeError;
             }
@@ -371,16 +369,9 @@ namespace DalviRel.Security.Win
                 return SendBoxCommand(RIPEBoxCmdType.RIPE_CMD_DEVICE_NETWORK_CONFIG_UART);
             }
 
-            /// <summary>
-            /// Returns the error from setWiFiSSID unchanged, whether or not it succeeded.
-            /// </summary>
             public RIPEErrType RIPEHelperConnectWiFi(string ssid, string pass, int encryption)
             {
-                RIPEErrType err = this.setWiFiSSID(ssid, pass, (RIPEEncryptionType)encryption);
-                if (err == RIPEErrType.RIPE_OK)
-                    return RIPEErrType.RIPE_OK;
-                else
-                    return err;
+                return setWiFiSSID(ssid, pass, (RIPEEncryptionType)encryption);
             }
 
             /// <summary>

@@ -400,7 +400,7 @@ namespace DalviRel.Security.Win
 
                 request.AddField("data", dataToSend);
                 // The JSON is URL-escaped before it is queued, and Update sends it later.
-                string requestEnc = Uri.EscapeDataString((request).ToString());
+                string requestEnc = Uri.EscapeDataString(request.ToString());
                 _addRequestsQueue.Enqueue(requestEnc);
             }
 

@@ -8,9 +8,6 @@ using System.Xml;
 using DalviRel.Security.Interfaces;
 using DalviRel.Security;
 using IoPath = System.IO.Path;
-using IoFileInfo = System.IO.FileInfo;
-using BinaryFormatter = System.Runtime.Serialization.Formatters.Binary.BinaryFormatter;
-using String = System.String;
 using ConvertToBase64String = System.Convert;
 
 namespace DalviRel.Security.Win
@@ -29,7 +26,6 @@ namespace DalviRel.Security.Win
             public override void ConnectWiFi(string ssid, string pass, int encryption, out RIPEErrType errorHandle)
             {
                 SecurityWrapper.Instance.Service.Logger.Log("Connect Wifi Called");
-                errorHandle = RIPEErrType.ripeErr_EquipmentNotInitialized;
                 int num = RIPEHelperConnectWiFi(ssid, pass, encryption);
                 errorHandle = RIPE.ReturnErrorByIntCode(num);
                 SecurityWrapper.Instance.Service.Logger.Log("RIPEHelperConnectWiFi returned : " + num);
@@ -37,8 +33,6 @@ namespace DalviRel.Security.Win
 
             public override void ConnectAP(out RIPEErrType errorHandle)
             {
-                errorHandle = RIPEErrType.ripeErr_EquipmentNotInitialized;
-
                 int num = RIPEHelperConnectAPMode();
                 errorHandle = RIPE.ReturnErrorByIntCode(num);
                 SecurityWrapper.Instance.Service.Logger.Log("RIPEHelperConnectAP returned : " + num);
@@ -165,7 +159,7 @@ namespace DalviRel.Security.Win
                     return false;
                 }
 
-                RIPEHelperState state = new RIPEHelperState();
+                RIPEHelperState state;
                 RIPEHelperGetState(out state);
                 if (state.isBoxConnected == 1)
                 {
