@@ -206,8 +206,8 @@ namespace DalviRel.Security.Win
                 int deviceTotalShots = Instance._device.currentMMSData.TotalShotsTaken;
                 int difBetwClientAndDeviceShots = Data.ClientShotCount - deviceTotalShots;
                 DateTime curDate = DateTime.Now.ToLocalTime();
-                // Measured against the previous save date, so this must run before line 554
-                // overwrites that date with the current time.
+                // Measured against the previous save date, so this must run before the next
+                // statement overwrites that date with the current time.
                 int differenceBetweenDeviceShotDaysAndCurr = (curDate - Data.ClientShotCountDate).Days;
                 // Every call restamps the client date, even when nothing goes to the device or the
                 // service.
