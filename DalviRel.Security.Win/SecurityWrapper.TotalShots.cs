@@ -390,10 +390,9 @@ namespace DalviRel.Security.Win
                 var request = new JSONObject();
                 var dataToSend = new JSONObject();
                 dataToSend.AddField("esn", Instance.lastActiveEsn);
-                // The counts are cast to int so they are written as JSON numbers.
-                dataToSend.AddField("deviceShotCount", (int)Instance._device.currentMMSData.TotalShotsTaken);
+                dataToSend.AddField("deviceShotCount", Instance._device.currentMMSData.TotalShotsTaken);
                 dataToSend.AddField("deviceShotCountDate", Instance._device.currentMMSData.TotalShotsTakenLastUpdatedDate.ToString("G"));
-                dataToSend.AddField("clientShotCount", (int)Data.ClientShotCount);
+                dataToSend.AddField("clientShotCount", Data.ClientShotCount);
                 dataToSend.AddField("clientShotCountDate", Data.ClientShotCountDate.ToString("G"));
                 dataToSend.AddField("clientDate", DateTime.Now.ToLocalTime().ToString("G"));
                 dataToSend.AddField("clientUuid", Instance._clientGuid);
@@ -547,7 +546,7 @@ namespace DalviRel.Security.Win
 					RequestState rs = new RequestState();
 					rs.request = request;
 
-					request.BeginGetResponse(new AsyncCallback(ResponseCallback), rs);
+					request.BeginGetResponse(ResponseCallback, rs);
 				}
                 catch (WebException ex)
                 {
