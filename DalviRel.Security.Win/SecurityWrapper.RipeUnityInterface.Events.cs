@@ -331,11 +331,9 @@ namespace DalviRel.Security.Win
 
                 // Resets to the default configuration, then writes the new network settings, then
                 // pushes them to the device. Only the result of the final step is returned.
-                var result = SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_DEFAULTCONFIG);
+                SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_DEFAULTCONFIG);
                 RIPEBoxSetNetworkConfig(RipeHandle, ref newNetworkConfig);
-                result = SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_SETTINGSTOBOX);
-
-                return result;
+                return SendBoxCommand(RIPEBoxCmdType.RIPE_BOXCMD_SETTINGSTOBOX);
             }
 
             public RIPEBoxStaticParamsType getStaticParams()
